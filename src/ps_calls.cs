@@ -1,0 +1,1013 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.DirectoryServices;
+using System.DirectoryServices.AccountManagement;
+using System.DirectoryServices.ActiveDirectory;
+using System.Management.Automation;
+using System.Management.Automation.Runspaces;
+using System.Net.NetworkInformation;
+using System.Runtime.InteropServices;
+using System.Security.Principal;
+using System.Text;
+
+internal partial class ps_calls : IDisposable
+{
+	private RunspaceConfiguration m_rs_config;
+
+	private PSSnapInInfo m_psinfo;
+
+	private Runspace m_run_space;
+
+	private List<string> m_errors;
+
+	private PSObject m_remote_session;
+
+	private ps_log m_logger;
+
+	private PS_EXCHANGE_VERSION m_exchange_version;
+
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
+	private static extern unsafe int atoi(sbyte* str);
+
+	public ps_calls(ps_log logger)
+	{
+		m_rs_config = null;
+		m_psinfo = null;
+		m_run_space = null;
+		m_errors = null;
+		m_logger = logger;
+		m_exchange_version = PS_EXCHANGE_VERSION.PS_NOT_KNOWN;
+		m_errors = new List<string>();
+	}
+
+	private void close_runspace()
+	{
+		if (m_run_space != null)
+		{
+			m_run_space.Close();
+		}
+	}
+
+	public string copy_mailbox(string msg_parms)
+	{
+		// msg_parms is "database~storeMailbox~target~rootFolder". Splitting happens before the
+		// try, so fewer than four fields throws to the caller.
+		List<string> list = new List<string>(new List<string>(msg_parms.Split('~')));
+		string text = list[0];
+		string text2 = list[1];
+		string text3 = list[2];
+		string text4 = list[3];
+		// Errors are cleared per call, so an error reply describes only this call.
+		m_errors.Clear();
+		bool flag = false;
+		try
+		{
+			Pipeline pipeline = m_run_space.CreatePipeline();
+			Command command = new Command("New-MailboxRestoreRequest");
+			command.Parameters.Add(new CommandParameter("SourceDatabase", text));
+			command.Parameters.Add(new CommandParameter("SourceStoreMailbox", text2));
+			command.Parameters.Add(new CommandParameter("TargetMailbox", text3));
+			command.Parameters.Add(new CommandParameter("TargetRootFolder", text4));
+			// This lets the restore target a mailbox whose legacy DN differs from the source store
+			// mailbox.
+			command.Parameters.Add(new CommandParameter("AllowLegacyDNMismatch", value: true));
+			pipeline.Commands.Add(command);
+			Collection<PSObject> collection = new Collection<PSObject>(pipeline.Invoke());
+			flag = check_invoke(pipeline);
+			pipeline.Stop();
+		}
+		catch (Exception ex)
+		{
+			process_error(ex);
+			flag = false;
+		}
+		if (flag)
+		{
+			return new StringBuilder("ps_call_success").ToString();
+		}
+		return construct_error_message();
+	}
+
+	public string get_database_guid(string db_name)
+	{
+		StringBuilder stringBuilder = null;
+		string text = null;
+		bool flag = true;
+		m_errors.Clear();
+		bool flag2 = false;
+		try
+		{
+			Pipeline pipeline = m_run_space.CreatePipeline();
+			Command command = new Command("Get-MailboxDatabase");
+			command.Parameters.Add(new CommandParameter("Identity", db_name));
+			pipeline.Commands.Add(command);
+			Collection<PSObject> collection = new Collection<PSObject>(pipeline.Invoke());
+			if (check_invoke(pipeline))
+			{
+				flag = false;
+				// An ambiguous identity is rejected rather than taking the first match.
+				if (collection.Count > 1)
+				{
+					flag2 = false;
+				}
+				else
+				{
+					// A result set with no objects makes collection[0] throw, and that lands in
+					// the catch as an error reply. More than one match returns "ps_call_fail" with
+					// no message.
+					text = collection[0].Properties["GUID"].Value.ToString();
+					flag2 = true;
+				}
+			}
+			pipeline.Stop();
+		}
+		catch (Exception ex)
+		{
+			process_error(ex);
+			flag2 = false;
+			flag = true;
+		}
+		if (flag2)
+		{
+			stringBuilder = new StringBuilder("ps_call_success");
+			stringBuilder.Append("~");
+			stringBuilder.Append(text);
+			stringBuilder.Append("~");
+			string value = (flag ? "ps_true" : "ps_false");
+			stringBuilder.Append(value);
+			return stringBuilder.ToString();
+		}
+		return construct_error_message();
+	}
+
+	public string get_database_type(string db_name)
+	{
+		bool flag = true;
+		StringBuilder stringBuilder = null;
+		bool flag2 = true;
+		m_errors.Clear();
+		bool flag3 = false;
+		bool flag4 = false;
+		string text = null;
+		try
+		{
+			Pipeline pipeline = m_run_space.CreatePipeline();
+			Command command = new Command("Get-MailboxDatabase");
+			command.Parameters.Add(new CommandParameter("Identity", db_name));
+			pipeline.Commands.Add(command);
+			Collection<PSObject> collection = new Collection<PSObject>(pipeline.Invoke());
+			if (check_invoke(pipeline) == flag)
+			{
+				flag2 = false;
+				if (collection.Count > 1)
+				{
+					flag3 = false;
+				}
+				else
+				{
+					flag4 = Convert.ToBoolean(collection[0].Properties["Recovery"].Value);
+					flag3 = true;
+				}
+			}
+			pipeline.Stop();
+		}
+		catch (Exception ex)
+		{
+			process_error(ex);
+			flag3 = false;
+			flag2 = true;
+		}
+		if (flag3)
+		{
+			stringBuilder = new StringBuilder("ps_call_success");
+			stringBuilder.Append("~");
+			text = (flag4 ? "ps_true" : "ps_false");
+			stringBuilder.Append(text);
+			stringBuilder.Append("~");
+			string value = (flag2 ? "ps_true" : "ps_false");
+			stringBuilder.Append(value);
+			return stringBuilder.ToString();
+		}
+		return construct_error_message();
+	}
+
+	public string get_mailbox_dbname(string msg_parms)
+	{
+		string text = null;
+		m_errors.Clear();
+		bool flag = false;
+		try
+		{
+			Pipeline pipeline = m_run_space.CreatePipeline();
+			Command command = new Command("Get-Mailbox");
+			command.Parameters.Add(new CommandParameter("Identity", msg_parms));
+			pipeline.Commands.Add(command);
+			Collection<PSObject> collection = new Collection<PSObject>(pipeline.Invoke());
+			flag = check_invoke(pipeline);
+			if (flag)
+			{
+				text = collection[0].Properties["database"].Value.ToString();
+			}
+			pipeline.Stop();
+		}
+		catch (Exception ex)
+		{
+			process_error(ex);
+			flag = false;
+		}
+		if (flag)
+		{
+			StringBuilder stringBuilder = new StringBuilder("ps_call_success");
+			stringBuilder.Append("~");
+			stringBuilder.Append(text);
+			return stringBuilder.ToString();
+		}
+		return construct_error_message();
+	}
+
+	public string get_mailbox_guid_by_username(string msg_parms)
+	{
+		bool flag = true;
+		StringBuilder stringBuilder = null;
+		// Expects at least two '~'-separated fields. Indexing happens outside the try, so a
+		// missing field throws to the caller.
+		List<string> obj = new List<string>(new List<string>(msg_parms.Split('~')));
+		string identity = obj[0];
+		string text = obj[1];
+		bool flag2 = true;
+		m_errors.Clear();
+		bool flag3 = false;
+		string text2 = null;
+		try
+		{
+			Pipeline pipeline = m_run_space.CreatePipeline();
+			Command command = new Command("Get-MailboxStatistics");
+			command.Parameters.Add(new CommandParameter("Identity", identity));
+			pipeline.Commands.Add(command);
+			Collection<PSObject> collection = new Collection<PSObject>(pipeline.Invoke());
+			flag3 = check_invoke(pipeline);
+			if (flag3 == flag)
+			{
+				flag2 = false;
+				text2 = collection[0].Properties["MailboxGuid"].Value.ToString();
+			}
+			pipeline.Stop();
+		}
+		catch (Exception ex)
+		{
+			process_error(ex);
+			flag3 = false;
+			flag2 = true;
+		}
+		if (flag3)
+		{
+			stringBuilder = new StringBuilder("ps_call_success");
+			stringBuilder.Append("~");
+			stringBuilder.Append(text2);
+			stringBuilder.Append("~");
+			string value = (flag2 ? "ps_true" : "ps_false");
+			stringBuilder.Append(value);
+			return stringBuilder.ToString();
+		}
+		return construct_error_message();
+	}
+
+	public string get_mailboxes(string db_name)
+	{
+		bool flag = true;
+		StringBuilder stringBuilder = new StringBuilder("ps_call_success");
+		m_errors.Clear();
+		bool flag2 = false;
+		try
+		{
+			Pipeline pipeline = m_run_space.CreatePipeline();
+			Command command = new Command("Get-MailboxStatistics");
+			command.Parameters.Add(new CommandParameter("Database", db_name));
+			pipeline.Commands.Add(command);
+			Collection<PSObject> collection = new Collection<PSObject>(pipeline.Invoke());
+			flag2 = check_invoke(pipeline);
+			if (flag2 == flag)
+			{
+				// Each mailbox adds five fields:
+				// "~DisplayName~LegacyDN~TotalItemSize~ItemCount~true|false". A null field becomes
+				// "-1", and a null archive flag becomes "false". An empty database returns just
+				// "ps_call_success".
+				for (int i = 0; i < collection.Count; i++)
+				{
+					stringBuilder.Append("~");
+					if (collection[i].Properties["DisplayName"].Value != null)
+					{
+						stringBuilder.Append(collection[i].Properties["DisplayName"].Value.ToString());
+					}
+					else
+					{
+						stringBuilder.Append("-1");
+					}
+					stringBuilder.Append("~");
+					if (collection[i].Properties["LegacyDN"].Value != null)
+					{
+						stringBuilder.Append(collection[i].Properties["LegacyDN"].Value.ToString());
+					}
+					else
+					{
+						stringBuilder.Append("-1");
+					}
+					stringBuilder.Append("~");
+					if (collection[i].Properties["TotalItemSize"].Value != null)
+					{
+						stringBuilder.Append(collection[i].Properties["TotalItemSize"].Value.ToString());
+					}
+					else
+					{
+						stringBuilder.Append("-1");
+					}
+					stringBuilder.Append("~");
+					if (collection[i].Properties["ItemCount"].Value != null)
+					{
+						stringBuilder.Append(collection[i].Properties["ItemCount"].Value.ToString());
+					}
+					else
+					{
+						stringBuilder.Append("-1");
+					}
+					stringBuilder.Append("~");
+					if (collection[i].Properties["IsArchiveMailbox"].Value != null)
+					{
+						if (collection[i].Properties["IsArchiveMailbox"].Value.ToString().Equals("True"))
+						{
+							stringBuilder.Append("true");
+						}
+						else
+						{
+							stringBuilder.Append("false");
+						}
+					}
+					else
+					{
+						stringBuilder.Append("false");
+					}
+				}
+			}
+			pipeline.Stop();
+		}
+		catch (Exception ex)
+		{
+			process_error(ex);
+			flag2 = false;
+		}
+		if (flag2)
+		{
+			m_logger.info_msg($"Collect mailbox parameters: {stringBuilder}");
+			return stringBuilder.ToString();
+		}
+		return construct_error_message();
+	}
+
+	public string has_extended_capabilities(string msg_parms)
+	{
+		m_logger.info_msg("+++ has_extended_capabilities");
+		// A System-account process skips the directory queries and reports ps_false at once.
+		if (WindowsIdentity.GetCurrent().IsSystem)
+		{
+			StringBuilder stringBuilder = new StringBuilder("ps_call_success");
+			m_logger.info_msg("Process is started under System account, continuing as NOT having extended capabilites.");
+			stringBuilder.Append("~");
+			stringBuilder.Append("ps_false");
+			return stringBuilder.ToString();
+		}
+		// The directory lookups up to the group loop run outside the try, so their exceptions
+		// reach the caller instead of becoming ps_false.
+		SecurityIdentifier securityIdentifier = new SecurityIdentifier(WellKnownSidType.BuiltinBackupOperatorsSid, null);
+		string text = securityIdentifier.ToString();
+		string text2 = securityIdentifier.Translate(typeof(NTAccount)).ToString();
+		// Translate gives "DOMAIN\Name". Everything up to the backslash is dropped, and with no
+		// backslash IndexOf gives -1, so nothing is removed.
+		int num = text2.IndexOf('\\') + 1;
+		text2 = text2.Remove(0, num);
+		m_logger.info_msg($"BuiltinBackupOperatorsSid: {securityIdentifier.ToString()}");
+		m_logger.info_msg($"Backup Operator name is {text2}");
+		List<string> list = new List<string>();
+		List<string> list2 = new List<string>();
+		string text3 = "LDAP://" + UserPrincipal.Current.DistinguishedName;
+		m_logger.info_msg($"DistinguishedName: {text3}");
+		string text4 = "LDAP://" + UserPrincipal.Current.Sid;
+		m_logger.info_msg($"UserPrincipal SID: {text4}");
+		foreach (string item in new DirectorySearcher(new DirectoryEntry(text3)).FindOne().Properties["memberOf"])
+		{
+			m_logger.info_msg($"Member of: {item}");
+			DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://" + item);
+			m_logger.info_msg($"Group name: {directoryEntry.Name}");
+			// Name looks like "CN=Organization Management". Cutting through the last '=' leaves
+			// "Organization Management" for the comparisons below.
+			num = directoryEntry.Name.LastIndexOf('=') + 1;
+			string text5 = directoryEntry.Name.Remove(0, num);
+			list.Add(text5);
+			if (string.Compare(text5, "Garladex Roles", StringComparison.OrdinalIgnoreCase) == 0)
+			{
+				// msExchUserBL lists the role assignments that point at this group, and each
+				// assignment's msExchRoleLink names one role.
+				foreach (string item2 in new DirectorySearcher(directoryEntry).FindOne().Properties["msExchUserBL"])
+				{
+					m_logger.info_msg($"Role Assignment: {item2}");
+					foreach (string item3 in new DirectorySearcher(new DirectoryEntry("LDAP://" + item2)).FindOne().Properties["msExchRoleLink"])
+					{
+						m_logger.info_msg($"Role: {item3}");
+						DirectoryEntry directoryEntry2 = new DirectoryEntry("LDAP://" + item3);
+						list2.Add(directoryEntry2.Name.Remove(0, directoryEntry2.Name.LastIndexOf('=') + 1));
+					}
+				}
+			}
+			// The group's SID string is added next to its name, so the Backup Operators check
+			// below can match by SID when the translated name differs.
+			SecurityIdentifier securityIdentifier2 = new SecurityIdentifier((byte[])directoryEntry.Properties["objectSid"][0], 0);
+			m_logger.info_msg($"Group SID: {securityIdentifier2.ToString()}");
+			list.Add(securityIdentifier2.ToString());
+		}
+		string text6 = msg_parms;
+		m_logger.info_msg("Exchange version parameter: " + msg_parms);
+		// With no version given, it falls back to the version init_exchange recorded, and to 2007
+		// when none was recorded.
+		if (msg_parms == "ps_null_value" || string.IsNullOrEmpty(msg_parms))
+		{
+			switch (m_exchange_version)
+			{
+			case PS_EXCHANGE_VERSION.PS_EXCHANGE_2007:
+				text6 = "ps_exchange_2007";
+				break;
+			case PS_EXCHANGE_VERSION.PS_EXCHANGE_2010:
+				text6 = "ps_exchange_2010";
+				break;
+			case PS_EXCHANGE_VERSION.PS_EXCHANGE_2013:
+				text6 = "ps_exchange_2013";
+				break;
+			default:
+				text6 = "ps_exchange_2007";
+				break;
+			}
+			m_logger.info_msg("Exchange version set to " + text6);
+		}
+		bool flag = true;
+		bool flag2 = false;
+		m_errors.Clear();
+		try
+		{
+			int num2 = 0;
+			if (is_parent_child_domain())
+			{
+				// -1 has every bit set, so every mask test below passes and a child domain always
+				// reports ps_true.
+				num2 = -1;
+				m_logger.info_msg("In a child domain context - bypassing check for group memberships.");
+			}
+			foreach (string item4 in list)
+			{
+				if (string.Compare(item4, "Garladex Roles", StringComparison.OrdinalIgnoreCase) == 0)
+				{
+					int num3 = 0;
+					foreach (string item5 in list2)
+					{
+						if (string.Compare(item5, "Database Copies", StringComparison.OrdinalIgnoreCase) == 0)
+						{
+							num3 |= 1;
+						}
+						else if (string.Compare(item5, "Databases", StringComparison.OrdinalIgnoreCase) == 0)
+						{
+							num3 |= 2;
+						}
+						else if (string.Compare(item5, "Disaster Recovery", StringComparison.OrdinalIgnoreCase) == 0)
+						{
+							num3 |= 4;
+						}
+						else if (string.Compare(item5, "Mail Recipient Creation", StringComparison.OrdinalIgnoreCase) == 0)
+						{
+							num3 |= 8;
+						}
+						else if (string.Compare(item5, "Mail Recipients", StringComparison.OrdinalIgnoreCase) == 0)
+						{
+							num3 |= 0x10;
+						}
+						else if (string.Compare(item5, "View-Only Configuration", StringComparison.OrdinalIgnoreCase) == 0)
+						{
+							num3 |= 0x20;
+						}
+						else if (string.Compare(item5, "View-Only Recipients", StringComparison.OrdinalIgnoreCase) == 0)
+						{
+							num3 |= 0x40;
+						}
+					}
+					// Garladex Roles counts only when all seven roles are linked (bits 0x01..0x40
+					// = 127). Six of seven leaves the score unchanged.
+					if ((num3 & 0x7F) == 127)
+					{
+						num2 |= 1;
+						m_logger.info_msg("   Adding: Garladex Roles (" + 1 + ") = " + num2);
+					}
+					else
+					{
+						m_logger.info_msg("   Skip adding Garladex Roles: required roles (" + 127 + ") are not assigned (" + num3 + ")");
+					}
+				}
+				else if (string.Compare(item4, text2, StringComparison.OrdinalIgnoreCase) == 0)
+				{
+					num2 |= 2;
+					m_logger.info_msg("   Adding: Backup Operators (" + 2 + ") = " + num2);
+				}
+				else if (string.Compare(item4, text, StringComparison.OrdinalIgnoreCase) == 0)
+				{
+					num2 |= 2;
+					m_logger.info_msg("   Adding: Backup Operators via SID (" + 2 + ") = " + num2);
+				}
+				else if (string.Compare(item4, "Exchange Organization Administrators", StringComparison.OrdinalIgnoreCase) == 0)
+				{
+					num2 |= 4;
+					m_logger.info_msg("   Adding: Exchange Organization Administrators (" + 4 + ") = " + num2);
+				}
+				else if (string.Compare(item4, "Organization Management", StringComparison.OrdinalIgnoreCase) == 0)
+				{
+					num2 |= 8;
+					m_logger.info_msg("   Adding: Organization Management (" + 8 + ") = " + num2);
+				}
+				else if (string.Compare(item4, "Exchange Servers", StringComparison.OrdinalIgnoreCase) == 0)
+				{
+					num2 |= 0x10;
+					m_logger.info_msg("   Adding: Exchange Servers (" + 16 + ") = " + num2);
+				}
+				else if (string.Compare(item4, "Exchange Trusted Subsystem", StringComparison.OrdinalIgnoreCase) == 0)
+				{
+					num2 |= 0x20;
+					m_logger.info_msg("   Adding: Exchange Trusted Subsystem (" + 32 + ") = " + num2);
+				}
+			}
+			m_logger.info_msg("   Checking mask: " + num2 + ", Exchange version: " + text6);
+			// Passing needs a whole set of bits, not any one of them. For 2007, 0x16 (22) is
+			// Backup Operators(2) + Exchange Organization Administrators(4) + Exchange
+			// Servers(0x10). Otherwise any of three sets passes: 0x1A (26) is 2+8+0x10, 0x38 (56)
+			// is Organization Management(8) + Exchange Servers(0x10) + Exchange Trusted
+			// Subsystem(0x20), and 0x31 (49) is Garladex Roles(1) + 0x10 + 0x20.
+			if ((text6 == "ps_exchange_2007") ? ((num2 & 0x16) == 22) : ((num2 & 0x1A) == 26 || (num2 & 0x38) == 56 || (num2 & 0x31) == 49))
+			{
+				flag2 = true;
+				m_logger.info_msg($"   HAS capabilites, score = {num2}");
+			}
+			else
+			{
+				m_logger.info_msg($"   DOES NOT HAVE capabilites, score = {num2}");
+			}
+		}
+		catch (Exception ex)
+		{
+			m_logger.info_msg("Exception occurred, continuing as NOT having extended capabilites");
+			m_logger.info_msg(ex.Message);
+			flag2 = false;
+			// flag is never false here, so this method always answers
+			// "ps_call_success~ps_true|ps_false" and never builds an error reply.
+			flag = true;
+		}
+		m_logger.info_msg("--- has_extended_capabilities");
+		if (flag)
+		{
+			StringBuilder stringBuilder2 = new StringBuilder("ps_call_success");
+			stringBuilder2.Append("~");
+			string text7;
+			if (flag2)
+			{
+				text7 = "ps_true";
+			}
+			else
+			{
+				text7 = "ps_false";
+			}
+			stringBuilder2.Append(text7);
+			return stringBuilder2.ToString();
+		}
+		return construct_error_message();
+	}
+
+	public string init_exchange(string msg_parms)
+	{
+		m_logger.info_msg("+++ init_exchange");
+		string result = "ps_call_fail";
+		PSSnapInException ex;
+		try
+		{
+			// 2010 and 2013 go through the remote session path, and any other value fails without
+			// touching the runspace.
+			if (msg_parms != "ps_exchange_2010" && msg_parms != "ps_exchange_2013")
+			{
+				if (msg_parms != "ps_exchange_2007")
+				{
+					result = string.Format("{0}{1}{2}", "ps_call_fail", "~", "Cannot initialize PowerShell, unknown Exchange version specified");
+					return result;
+				}
+				// The version is recorded before the runspace opens, so has_extended_capabilities
+				// can fall back on it even if opening fails.
+				m_exchange_version = PS_EXCHANGE_VERSION.PS_EXCHANGE_2007;
+				RunspaceConfiguration runspaceConfiguration = (m_rs_config = RunspaceConfiguration.Create());
+				string name = "Microsoft.Exchange.Management.PowerShell.Admin";
+				ex = null;
+				m_psinfo = runspaceConfiguration.AddPSSnapIn(name, out ex);
+				m_run_space = RunspaceFactory.CreateRunspace(m_rs_config);
+				m_run_space.Open();
+				result = "ps_call_success";
+			}
+			else
+			{
+				return init_exchange_remote(msg_parms);
+			}
+		}
+		catch (Exception ex2)
+		{
+			result = string.Format("{0}{1}{2}", "ps_call_fail", "~", ex2.Message);
+		}
+		m_logger.info_msg("--- init_exchange");
+		return result;
+	}
+
+	public string is_ccr_active_node(string msg_parms)
+	{
+		bool flag = true;
+		StringBuilder stringBuilder = null;
+		// Both sides are lower-cased, so node names match regardless of case.
+		string text = msg_parms.ToLower();
+		string text2 = "ps_null_value";
+		m_errors.Clear();
+		bool flag2 = false;
+		bool flag3 = false;
+		try
+		{
+			Pipeline pipeline = m_run_space.CreatePipeline();
+			m_logger.info_msg("Command = Get-ClusteredMailboxServerStatus");
+			Command item = new Command("Get-ClusteredMailboxServerStatus");
+			pipeline.Commands.Add(item);
+			Collection<PSObject> collection = new Collection<PSObject>(pipeline.Invoke());
+			// The reply's third field holds the Identity of the last status object read, or
+			// "ps_null_value" when none was read.
+			if (check_invoke(pipeline) == flag)
+			{
+				for (int i = 0; i < collection.Count; i++)
+				{
+					text2 = collection[i].Properties["Identity"].Value.ToString();
+					string[] array = (string[])collection[i].Properties["OperationalMachines"].Value;
+					for (int j = 0; j < array.Length; j++)
+					{
+						string text3 = array[j].ToLower();
+						m_logger.info_msg($"    server_name = {text}, node_info {j} = {text3}");
+						// An entry with no '<' that equals the server is passive and ends the scan
+						// of that server's list. Otherwise the text before '<' is the node and the
+						// text after it must contain "active".
+						int num = text3.IndexOf('<');
+						if (num == -1)
+						{
+							if (text == text3)
+							{
+								m_logger.info_msg($"    {text} is passive");
+								break;
+							}
+							continue;
+						}
+						if (text != text3.Substring(0, num).Trim())
+						{
+							continue;
+						}
+						if (text3.Substring(num + 1).Contains("active"))
+						{
+							flag3 = true;
+							m_logger.info_msg($"    {text} is active, evs is {text2}");
+							break;
+						}
+					}
+				}
+			}
+			pipeline.Stop();
+			// This is set even when check_invoke failed, so shell errors give success with
+			// ps_false rather than an error reply.
+			flag2 = true;
+		}
+		catch (Exception ex)
+		{
+			process_error(ex);
+			flag2 = false;
+		}
+		if (flag2)
+		{
+			stringBuilder = new StringBuilder("ps_call_success");
+			stringBuilder.Append("~");
+			string value;
+			if (flag3)
+			{
+				value = "ps_true";
+			}
+			else
+			{
+				value = "ps_false";
+			}
+			stringBuilder.Append(value);
+			stringBuilder.Append("~");
+			stringBuilder.Append(text2);
+			return stringBuilder.ToString();
+		}
+		return construct_error_message();
+	}
+
+	public string set_process_name(string msg_parms)
+	{
+		m_logger.info_msg($"*** PROCESS: {msg_parms} ***");
+		return "ps_call_success";
+	}
+
+	public unsafe string validate_configurator(string msg_parms)
+	{
+		m_logger.info_msg("+++ validate_configurator");
+		StringBuilder stringBuilder = null;
+		bool flag = true;
+		bool flag2 = true;
+		string text = "ps_true";
+		m_errors.Clear();
+		try
+		{
+			m_logger.info_msg("  Checking for Domain Administrator rights");
+			if (!is_domain_admin())
+			{
+				m_logger.error_msg("Current user is not a Domain Administrator.");
+				throw new Exception("Current user is not a Domain Administrator.");
+			}
+			// atoi reads only the leading digits, so "15.0" gives 15 and a non-numeric string
+			// gives 0. The buffer is freed right after, so ptr must not be used again.
+			sbyte* ptr = (sbyte*)Marshal.StringToHGlobalAnsi(msg_parms).ToPointer();
+			int num = atoi(ptr);
+			Marshal.FreeHGlobal(new IntPtr(ptr));
+			// Below 14 only the Domain Admins check applies. At 14 or more, Organization
+			// Management membership is required as well.
+			if (num >= 14)
+			{
+				m_logger.info_msg("  Checking for Organization Management permissions");
+				List<string> list = new List<string>();
+				// A negative count from get_users_groups is treated as failure and turned into the
+				// reply text by the catch below.
+				if (get_users_groups(list) < 0)
+				{
+					throw new Exception("Unable to obtain group memberships.");
+				}
+				flag2 = false;
+				foreach (string item in list)
+				{
+					m_logger.info_msg("    " + item);
+					if (string.Compare(item, "Organization Management", StringComparison.OrdinalIgnoreCase) == 0)
+					{
+						flag2 = true;
+						m_logger.info_msg("   User has Organization Management");
+						break;
+					}
+				}
+				if (!flag2)
+				{
+					// The third reply field is "ps_true" when every check passes, and otherwise
+					// the reason the check failed.
+					text = "Current user does not have Organization Management group membership.";
+					m_logger.info_msg("   " + text);
+				}
+			}
+		}
+		catch (Exception ex)
+		{
+			m_logger.info_msg("Exception occurred, continuing as NOT having required capabilites");
+			m_logger.info_msg(ex.Message);
+			text = ex.Message;
+			flag2 = false;
+			flag = true;
+		}
+		m_logger.info_msg("--- validate_configurator");
+		if (flag)
+		{
+			stringBuilder = new StringBuilder("ps_call_success");
+			stringBuilder.Append("~");
+			string value;
+			if (flag2)
+			{
+				value = "ps_true";
+			}
+			else
+			{
+				value = "ps_false";
+			}
+			stringBuilder.Append(value);
+			stringBuilder.Append("~");
+			stringBuilder.Append(text);
+			return stringBuilder.ToString();
+		}
+		return construct_error_message();
+	}
+
+	public string userLoginToExch2013(string msg_parms)
+	{
+		StringBuilder stringBuilder = null;
+		List<string> obj = new List<string>(new List<string>(msg_parms.Split('~')));
+		string text = obj[0];
+		string value = obj[1];
+		string value2 = obj[2];
+		m_errors.Clear();
+		bool flag = false;
+		try
+		{
+			Pipeline pipeline = m_run_space.CreatePipeline();
+			stringBuilder = new StringBuilder();
+			// Server, user and password are bound as script parameters, not spliced into the
+			// script text.
+			stringBuilder.Append("param($server, $username, $password)\r\n");
+			stringBuilder.Append("$uri=(get-owavirtualdirectory -Server $server");
+			stringBuilder.Append(").InternalUrl.AbsoluteUri\r\n");
+			stringBuilder.Append("$r=Invoke-WebRequest $uri -SessionVariable owa\r\n");
+			stringBuilder.Append("if($r.forms[0].id -eq \"logonForm\"){\r\n");
+			stringBuilder.Append("$form=$r.Forms[0]\r\n");
+			stringBuilder.Append("$Form.fields.username=$username");
+			stringBuilder.Append("\r\n$form.Fields.password=$password");
+			stringBuilder.Append("\r\n$authpath=\"$uri/auth/owaauth.dll\"\r\n");
+			stringBuilder.Append("$r=Invoke-WebRequest -Uri $authpath -WebSession $owa -Method POST -Body $form.Fields\r\n");
+			// A first-time login shows the language form. Submitting a fixed locale and time zone
+			// completes it, so later access to the mailbox does not stop there.
+			stringBuilder.Append("if($r.forms[0].id -eq \"lngfrm\"){\r\n");
+			stringBuilder.Append("$form=$r.Forms[0]\r\n");
+			stringBuilder.Append("$form.Fields.add(\"lcid\",\"");
+			stringBuilder.Append("1033");
+			stringBuilder.Append("\")\r\n$form.Fields.add(\"tzid\",\"");
+			stringBuilder.Append("Pacific Standard Time");
+			stringBuilder.Append("\")\r\n$langpath=\"$uri/lang.owa\"\r\n");
+			stringBuilder.Append("$r=Invoke-WebRequest -Uri $langpath -WebSession $owa -Method $form.Method -Body $form.fields\r\n");
+			stringBuilder.Append("}\r\n");
+			// Write-Warning does not write to the error stream, so a failed login still passes
+			// check_invoke.
+			stringBuilder.Append("} else {\r\nWrite-Warning \"Cannot login with the $username");
+			stringBuilder.Append(" to the OWA page.\"\r\n}\r\n");
+			Command command = new Command(stringBuilder.ToString(), isScript: true);
+			command.Parameters.Add("server", text);
+			command.Parameters.Add("username", value);
+			command.Parameters.Add("password", value2);
+			pipeline.Commands.Add(command);
+			Collection<PSObject> collection = new Collection<PSObject>(pipeline.Invoke());
+			flag = check_invoke(pipeline);
+			pipeline.Stop();
+		}
+		catch (Exception ex)
+		{
+			process_error(ex);
+			flag = false;
+		}
+		if (flag)
+		{
+			return "ps_call_success";
+		}
+		return construct_error_message();
+	}
+
+	/// <summary>
+	/// These overloads take null-terminated ANSI parameter names and turn them into managed strings
+	/// before adding them.
+	/// </summary>
+	private unsafe void add_parameter(Command cmd, sbyte* parm_name, PSObject object_parm)
+	{
+		string name = new string(parm_name);
+		cmd.Parameters.Add(name, (object)object_parm);
+	}
+
+	private unsafe void add_parameter(Command cmd, sbyte* parm_name, string string__parm)
+	{
+		string name = new string(parm_name);
+		cmd.Parameters.Add(name, string__parm);
+	}
+
+	private unsafe void add_parameter(Command cmd, sbyte* parm_name, sbyte* char_parm)
+	{
+		string empty2 = string.Empty;
+		string name = new string(parm_name);
+		empty2 = new string(char_parm);
+		cmd.Parameters.Add(name, (object)empty2);
+	}
+
+	private unsafe void add_parameter(Command cmd, sbyte* parm_name, [MarshalAs(UnmanagedType.U1)] bool bool_value)
+	{
+		string name = new string(parm_name);
+		cmd.Parameters.Add(name, (object)bool_value);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	private bool check_invoke(Pipeline pipeLine)
+	{
+		// Any error record fails the call, but only the first record is read into m_errors.
+		if (pipeLine.Error.Count > 0)
+		{
+			object obj = pipeLine.Error.Read();
+			if (obj != null)
+			{
+				ErrorRecord errorRecord = (ErrorRecord)((PSObject)obj).BaseObject;
+				m_errors.Add(errorRecord.Exception.Message);
+				m_logger.info_msg("ERROR: " + errorRecord.Exception.Message);
+				m_logger.info_msg("ERROR: Category Info: " + errorRecord.CategoryInfo);
+				m_logger.info_msg("ERROR: Fully Qualified Error Id: " + errorRecord.FullyQualifiedErrorId);
+			}
+			return false;
+		}
+		return true;
+	}
+
+	private string construct_error_message()
+	{
+		// With no recorded errors the reply is just "ps_call_fail".
+		StringBuilder stringBuilder = new StringBuilder("ps_call_fail");
+		int num = 0;
+		if (0 < m_errors.Count)
+		{
+			while (true)
+			{
+				stringBuilder.Append("~");
+				stringBuilder.Append(m_errors[num]);
+				if (++num >= m_errors.Count)
+				{
+					break;
+				}
+			}
+		}
+		// Caps the reply at 1019 characters: for example a 1500-character message is cut to 1016
+		// and "..." is added.
+		if (stringBuilder.Length >= 1024)
+		{
+			stringBuilder.Length = 1016;
+			stringBuilder.Append("...");
+		}
+		m_logger.info_msg("... Error message: " + stringBuilder);
+		return stringBuilder.ToString();
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	private bool invoke_command(Pipeline pipeline, Command ps_command)
+	{
+		pipeline.Commands.Add(ps_command);
+		pipeline.Invoke();
+		bool result = check_invoke(pipeline);
+		pipeline.Stop();
+		return result;
+	}
+
+	private void process_error(Exception ex)
+	{
+		// Message, stack trace and each Data entry all go into m_errors, so they are all joined
+		// into the error reply.
+		m_logger.error_msg(ex.Message);
+		m_logger.error_msg(ex.StackTrace);
+		m_errors.Add(ex.Message);
+		m_errors.Add(ex.StackTrace);
+		IDictionaryEnumerator enumerator = ex.Data.GetEnumerator();
+		try
+		{
+			while (enumerator.MoveNext())
+			{
+				DictionaryEntry dictionaryEntry = (DictionaryEntry)enumerator.Current;
+				string text = null;
+				text = $"Key: {dictionaryEntry.Key} :: Value: {dictionaryEntry.Value} ";
+				m_errors.Add(text);
+				m_logger.error_msg(text);
+			}
+		}
+		finally
+		{
+			IDisposable disposable;
+			if ((disposable = enumerator as IDisposable) != null)
+			{
+				disposable.Dispose();
+			}
+		}
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	private bool is_domain_admin()
+	{
+		// The domain comes from this machine's DNS domain name. Domain Admins is the well-known
+		// RID under that domain's SID, checked against the current token.
+		string domainName = IPGlobalProperties.GetIPGlobalProperties().DomainName;
+		DirectoryContext context = new DirectoryContext(DirectoryContextType.Domain, domainName);
+		DirectoryEntry directoryEntry = Domain.GetDomain(context).GetDirectoryEntry();
+		SecurityIdentifier domainSid = new SecurityIdentifier((byte[])directoryEntry.Properties["objectSid"].Value, 0);
+		SecurityIdentifier securityIdentifier = new SecurityIdentifier(WellKnownSidType.AccountDomainAdminsSid, domainSid);
+		WindowsIdentity current = WindowsIdentity.GetCurrent();
+		WindowsPrincipal windowsPrincipal = new WindowsPrincipal(current);
+		return windowsPrincipal.IsInRole(securityIdentifier);
+	}
+
+	/// <summary>
+	/// Only the managed path closes the runspace, and without Dispose(true) it stays open.
+	/// </summary>
+	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+	{
+		if (disposing)
+		{
+			close_runspace();
+		}
+	}
+
+	public void Dispose()
+	{
+		Dispose(disposing: true);
+		GC.SuppressFinalize(this);
+	}
+}
