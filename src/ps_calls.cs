@@ -635,6 +635,7 @@ internal partial class ps_calls : IDisposable
 		m_errors.Clear();
 		bool flag2 = false;
 		bool flag3 = false;
+		bool flag4 = false;
 		try
 		{
 			Pipeline pipeline = m_run_space.CreatePipeline();
@@ -642,11 +643,11 @@ internal partial class ps_calls : IDisposable
 			Command item = new Command("Get-ClusteredMailboxServerStatus");
 			pipeline.Commands.Add(item);
 			Collection<PSObject> collection = new Collection<PSObject>(pipeline.Invoke());
-			// The reply's third field holds the Identity of the last status object read, or
-			// "ps_null_value" when none was read.
+			// The reply's third field holds the Identity of the server whose list names the node,
+			// else of the last status object read, or "ps_null_value" when none was read.
 			if (check_invoke(pipeline) == flag)
 			{
-				for (int i = 0; i < collection.Count; i++)
+				for (int i = 0; i < collection.Count && !flag3 && !flag4; i++)
 				{
 					text2 = collection[i].Properties["Identity"].Value.ToString();
 					string[] array = (string[])collection[i].Properties["OperationalMachines"].Value;
@@ -654,8 +655,8 @@ internal partial class ps_calls : IDisposable
 					{
 						string text3 = array[j].ToLower();
 						m_logger.info_msg($"    server_name = {text}, node_info {j} = {text3}");
-						// An entry with no '<' that equals the server is passive and ends the scan
-						// of that server's list. Otherwise the text before '<' is the node and the
+						// An entry with no '<' that equals the server is passive and ends the scan.
+						// Otherwise the text before '<' is the node and the
 						// text after it must contain "active".
 						int num = text3.IndexOf('<');
 						if (num == -1)
@@ -663,6 +664,7 @@ internal partial class ps_calls : IDisposable
 							if (text == text3)
 							{
 								m_logger.info_msg($"    {text} is passive");
+								flag4 = true;
 								break;
 							}
 							continue;
