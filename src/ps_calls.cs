@@ -656,8 +656,8 @@ internal partial class ps_calls : IDisposable
 						string text3 = array[j].ToLower();
 						m_logger.info_msg($"    server_name = {text}, node_info {j} = {text3}");
 						// An entry with no '<' that equals the server is passive and ends the scan.
-						// Otherwise the text before '<' is the node and the
-						// text after it must contain "active".
+						// Otherwise the text before '<' is the node and the text after it must
+						// contain "active".
 						int num = text3.IndexOf('<');
 						if (num == -1)
 						{

@@ -7,6 +7,7 @@ using System.DirectoryServices.ActiveDirectory;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using System.Net.NetworkInformation;
+using System.Runtime.InteropServices;
 
 internal enum PS_EXCHANGE_VERSION
 {
@@ -61,7 +62,7 @@ internal partial class ps_calls
 		return construct_error_message();
 	}
 
-	[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+	[return: MarshalAs(UnmanagedType.U1)]
 	private bool is_parent_child_domain()
 	{
 		// A child domain is one that has a parent domain.
