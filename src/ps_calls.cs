@@ -64,7 +64,7 @@ internal partial class ps_calls : IDisposable
 		bool flag = false;
 		try
 		{
-			Pipeline pipeline = m_run_space.CreatePipeline();
+			using Pipeline pipeline = m_run_space.CreatePipeline();
 			Command command = new Command("New-MailboxRestoreRequest");
 			command.Parameters.Add(new CommandParameter("SourceDatabase", text));
 			command.Parameters.Add(new CommandParameter("SourceStoreMailbox", text2));
@@ -99,7 +99,7 @@ internal partial class ps_calls : IDisposable
 		bool flag2 = false;
 		try
 		{
-			Pipeline pipeline = m_run_space.CreatePipeline();
+			using Pipeline pipeline = m_run_space.CreatePipeline();
 			Command command = new Command("Get-MailboxDatabase");
 			command.Parameters.Add(new CommandParameter("Identity", db_name));
 			pipeline.Commands.Add(command);
@@ -153,7 +153,7 @@ internal partial class ps_calls : IDisposable
 		string text = null;
 		try
 		{
-			Pipeline pipeline = m_run_space.CreatePipeline();
+			using Pipeline pipeline = m_run_space.CreatePipeline();
 			Command command = new Command("Get-MailboxDatabase");
 			command.Parameters.Add(new CommandParameter("Identity", db_name));
 			pipeline.Commands.Add(command);
@@ -200,7 +200,7 @@ internal partial class ps_calls : IDisposable
 		bool flag = false;
 		try
 		{
-			Pipeline pipeline = m_run_space.CreatePipeline();
+			using Pipeline pipeline = m_run_space.CreatePipeline();
 			Command command = new Command("Get-Mailbox");
 			command.Parameters.Add(new CommandParameter("Identity", msg_parms));
 			pipeline.Commands.Add(command);
@@ -242,7 +242,7 @@ internal partial class ps_calls : IDisposable
 		string text2 = null;
 		try
 		{
-			Pipeline pipeline = m_run_space.CreatePipeline();
+			using Pipeline pipeline = m_run_space.CreatePipeline();
 			Command command = new Command("Get-MailboxStatistics");
 			command.Parameters.Add(new CommandParameter("Identity", identity));
 			pipeline.Commands.Add(command);
@@ -282,7 +282,7 @@ internal partial class ps_calls : IDisposable
 		bool flag2 = false;
 		try
 		{
-			Pipeline pipeline = m_run_space.CreatePipeline();
+			using Pipeline pipeline = m_run_space.CreatePipeline();
 			Command command = new Command("Get-MailboxStatistics");
 			command.Parameters.Add(new CommandParameter("Database", db_name));
 			pipeline.Commands.Add(command);
@@ -638,7 +638,7 @@ internal partial class ps_calls : IDisposable
 		bool flag4 = false;
 		try
 		{
-			Pipeline pipeline = m_run_space.CreatePipeline();
+			using Pipeline pipeline = m_run_space.CreatePipeline();
 			m_logger.info_msg("Command = Get-ClusteredMailboxServerStatus");
 			Command item = new Command("Get-ClusteredMailboxServerStatus");
 			pipeline.Commands.Add(item);
@@ -813,7 +813,7 @@ internal partial class ps_calls : IDisposable
 		bool flag = false;
 		try
 		{
-			Pipeline pipeline = m_run_space.CreatePipeline();
+			using Pipeline pipeline = m_run_space.CreatePipeline();
 			stringBuilder = new StringBuilder();
 			// Server, user and password are bound as script parameters, not spliced into the
 			// script text.

@@ -32,7 +32,7 @@ internal partial class ps_calls
 			// The Exchange server is this computer, reached by its fully qualified domain name.
 			IPGlobalProperties properties = IPGlobalProperties.GetIPGlobalProperties();
 			string text = (string.IsNullOrEmpty(properties.DomainName) ? properties.HostName : (properties.HostName + "." + properties.DomainName));
-			Pipeline pipeline = m_run_space.CreatePipeline();
+			using Pipeline pipeline = m_run_space.CreatePipeline();
 			Command command = new Command("New-PSSession");
 			command.Parameters.Add(new CommandParameter("ConfigurationName", "Microsoft.Exchange"));
 			command.Parameters.Add(new CommandParameter("ConnectionUri", "http://" + text + "/PowerShell/"));

@@ -94,8 +94,10 @@ class ps_log : IDisposable
             m_log_file.WriteLine(string.Format("----- END {0} {1} ", m_exe_name, now));
             m_log_file.WriteLine("--------------------------------------------------------------------------------------------------------");
             // The END banner must be written before Close, because closing flushes and releases
-            // the file.
+            // the file. The writer is then dropped, so a second Dispose or a later message writes
+            // nothing.
             m_log_file.Close();
+            m_log_file = null;
         }
     }
 
@@ -166,7 +168,8 @@ class ps_log : IDisposable
         DateTime now;
         string now_str;
 
-        // m_log_file is null when there is no command file, no debug flag, or the open failed.
+        // m_log_file is null when there is no command file, no debug flag, the open failed, or after
+        // Dispose.
         if ((m_is_valid == true) && (m_log_file != null))
         {
             now = DateTime.Now;
