@@ -54,7 +54,7 @@ internal partial class ps_calls : IDisposable
 	{
 		// msg_parms is "database~storeMailbox~target~rootFolder". Splitting happens before the
 		// try, so fewer than four fields throws to the caller.
-		List<string> list = new List<string>(new List<string>(msg_parms.Split('~')));
+		List<string> list = new List<string>(msg_parms.Split('~'));
 		string text = list[0];
 		string text2 = list[1];
 		string text3 = list[2];
@@ -74,7 +74,7 @@ internal partial class ps_calls : IDisposable
 			// mailbox.
 			command.Parameters.Add(new CommandParameter("AllowLegacyDNMismatch", value: true));
 			pipeline.Commands.Add(command);
-			Collection<PSObject> collection = new Collection<PSObject>(pipeline.Invoke());
+			pipeline.Invoke();
 			flag = check_invoke(pipeline);
 			pipeline.Stop();
 		}
@@ -85,14 +85,13 @@ internal partial class ps_calls : IDisposable
 		}
 		if (flag)
 		{
-			return new StringBuilder("ps_call_success").ToString();
+			return "ps_call_success";
 		}
 		return construct_error_message();
 	}
 
 	public string get_database_guid(string db_name)
 	{
-		StringBuilder stringBuilder = null;
 		string text = null;
 		bool flag = true;
 		m_errors.Clear();
@@ -103,7 +102,7 @@ internal partial class ps_calls : IDisposable
 			Command command = new Command("Get-MailboxDatabase");
 			command.Parameters.Add(new CommandParameter("Identity", db_name));
 			pipeline.Commands.Add(command);
-			Collection<PSObject> collection = new Collection<PSObject>(pipeline.Invoke());
+			Collection<PSObject> collection = pipeline.Invoke();
 			if (check_invoke(pipeline))
 			{
 				flag = false;
@@ -131,12 +130,11 @@ internal partial class ps_calls : IDisposable
 		}
 		if (flag2)
 		{
-			stringBuilder = new StringBuilder("ps_call_success");
+			StringBuilder stringBuilder = new StringBuilder("ps_call_success");
 			stringBuilder.Append("~");
 			stringBuilder.Append(text);
 			stringBuilder.Append("~");
-			string value = (flag ? "ps_true" : "ps_false");
-			stringBuilder.Append(value);
+			stringBuilder.Append(flag ? "ps_true" : "ps_false");
 			return stringBuilder.ToString();
 		}
 		return construct_error_message();
@@ -144,21 +142,18 @@ internal partial class ps_calls : IDisposable
 
 	public string get_database_type(string db_name)
 	{
-		bool flag = true;
-		StringBuilder stringBuilder = null;
 		bool flag2 = true;
 		m_errors.Clear();
 		bool flag3 = false;
 		bool flag4 = false;
-		string text = null;
 		try
 		{
 			using Pipeline pipeline = m_run_space.CreatePipeline();
 			Command command = new Command("Get-MailboxDatabase");
 			command.Parameters.Add(new CommandParameter("Identity", db_name));
 			pipeline.Commands.Add(command);
-			Collection<PSObject> collection = new Collection<PSObject>(pipeline.Invoke());
-			if (check_invoke(pipeline) == flag)
+			Collection<PSObject> collection = pipeline.Invoke();
+			if (check_invoke(pipeline))
 			{
 				flag2 = false;
 				if (collection.Count > 1)
@@ -181,13 +176,11 @@ internal partial class ps_calls : IDisposable
 		}
 		if (flag3)
 		{
-			stringBuilder = new StringBuilder("ps_call_success");
+			StringBuilder stringBuilder = new StringBuilder("ps_call_success");
 			stringBuilder.Append("~");
-			text = (flag4 ? "ps_true" : "ps_false");
-			stringBuilder.Append(text);
+			stringBuilder.Append(flag4 ? "ps_true" : "ps_false");
 			stringBuilder.Append("~");
-			string value = (flag2 ? "ps_true" : "ps_false");
-			stringBuilder.Append(value);
+			stringBuilder.Append(flag2 ? "ps_true" : "ps_false");
 			return stringBuilder.ToString();
 		}
 		return construct_error_message();
@@ -204,7 +197,7 @@ internal partial class ps_calls : IDisposable
 			Command command = new Command("Get-Mailbox");
 			command.Parameters.Add(new CommandParameter("Identity", msg_parms));
 			pipeline.Commands.Add(command);
-			Collection<PSObject> collection = new Collection<PSObject>(pipeline.Invoke());
+			Collection<PSObject> collection = pipeline.Invoke();
 			flag = check_invoke(pipeline);
 			if (flag)
 			{
@@ -229,11 +222,9 @@ internal partial class ps_calls : IDisposable
 
 	public string get_mailbox_guid_by_username(string msg_parms)
 	{
-		bool flag = true;
-		StringBuilder stringBuilder = null;
 		// Expects at least two '~'-separated fields. Indexing happens outside the try, so a
 		// missing field throws to the caller.
-		List<string> obj = new List<string>(new List<string>(msg_parms.Split('~')));
+		List<string> obj = new List<string>(msg_parms.Split('~'));
 		string identity = obj[0];
 		string text = obj[1];
 		bool flag2 = true;
@@ -246,9 +237,9 @@ internal partial class ps_calls : IDisposable
 			Command command = new Command("Get-MailboxStatistics");
 			command.Parameters.Add(new CommandParameter("Identity", identity));
 			pipeline.Commands.Add(command);
-			Collection<PSObject> collection = new Collection<PSObject>(pipeline.Invoke());
+			Collection<PSObject> collection = pipeline.Invoke();
 			flag3 = check_invoke(pipeline);
-			if (flag3 == flag)
+			if (flag3)
 			{
 				flag2 = false;
 				text2 = collection[0].Properties["MailboxGuid"].Value.ToString();
@@ -263,12 +254,11 @@ internal partial class ps_calls : IDisposable
 		}
 		if (flag3)
 		{
-			stringBuilder = new StringBuilder("ps_call_success");
+			StringBuilder stringBuilder = new StringBuilder("ps_call_success");
 			stringBuilder.Append("~");
 			stringBuilder.Append(text2);
 			stringBuilder.Append("~");
-			string value = (flag2 ? "ps_true" : "ps_false");
-			stringBuilder.Append(value);
+			stringBuilder.Append(flag2 ? "ps_true" : "ps_false");
 			return stringBuilder.ToString();
 		}
 		return construct_error_message();
@@ -276,7 +266,6 @@ internal partial class ps_calls : IDisposable
 
 	public string get_mailboxes(string db_name)
 	{
-		bool flag = true;
 		StringBuilder stringBuilder = new StringBuilder("ps_call_success");
 		m_errors.Clear();
 		bool flag2 = false;
@@ -286,9 +275,9 @@ internal partial class ps_calls : IDisposable
 			Command command = new Command("Get-MailboxStatistics");
 			command.Parameters.Add(new CommandParameter("Database", db_name));
 			pipeline.Commands.Add(command);
-			Collection<PSObject> collection = new Collection<PSObject>(pipeline.Invoke());
+			Collection<PSObject> collection = pipeline.Invoke();
 			flag2 = check_invoke(pipeline);
-			if (flag2 == flag)
+			if (flag2)
 			{
 				// Each mailbox adds five fields:
 				// "~DisplayName~LegacyDN~TotalItemSize~ItemCount~true|false". A null field becomes
@@ -386,7 +375,7 @@ internal partial class ps_calls : IDisposable
 		// backslash IndexOf gives -1, so nothing is removed.
 		int num = text2.IndexOf('\\') + 1;
 		text2 = text2.Remove(0, num);
-		m_logger.info_msg($"BuiltinBackupOperatorsSid: {securityIdentifier.ToString()}");
+		m_logger.info_msg($"BuiltinBackupOperatorsSid: {securityIdentifier}");
 		m_logger.info_msg($"Backup Operator name is {text2}");
 		List<string> list = new List<string>();
 		List<string> list2 = new List<string>();
@@ -422,7 +411,7 @@ internal partial class ps_calls : IDisposable
 			// The group's SID string is added next to its name, so the Backup Operators check
 			// below can match by SID when the translated name differs.
 			SecurityIdentifier securityIdentifier2 = new SecurityIdentifier((byte[])directoryEntry.Properties["objectSid"][0], 0);
-			m_logger.info_msg($"Group SID: {securityIdentifier2.ToString()}");
+			m_logger.info_msg($"Group SID: {securityIdentifier2}");
 			list.Add(securityIdentifier2.ToString());
 		}
 		string text6 = msg_parms;
@@ -570,16 +559,7 @@ internal partial class ps_calls : IDisposable
 		{
 			StringBuilder stringBuilder2 = new StringBuilder("ps_call_success");
 			stringBuilder2.Append("~");
-			string text7;
-			if (flag2)
-			{
-				text7 = "ps_true";
-			}
-			else
-			{
-				text7 = "ps_false";
-			}
-			stringBuilder2.Append(text7);
+			stringBuilder2.Append(flag2 ? "ps_true" : "ps_false");
 			return stringBuilder2.ToString();
 		}
 		return construct_error_message();
@@ -589,7 +569,6 @@ internal partial class ps_calls : IDisposable
 	{
 		m_logger.info_msg("+++ init_exchange");
 		string result = "ps_call_fail";
-		PSSnapInException ex;
 		try
 		{
 			// 2010 and 2013 go through the remote session path, and any other value fails without
@@ -598,16 +577,14 @@ internal partial class ps_calls : IDisposable
 			{
 				if (msg_parms != "ps_exchange_2007")
 				{
-					result = string.Format("{0}{1}{2}", "ps_call_fail", "~", "Cannot initialize PowerShell, unknown Exchange version specified");
+					result = "ps_call_fail~Cannot initialize PowerShell, unknown Exchange version specified";
 					return result;
 				}
 				// The version is recorded before the runspace opens, so has_extended_capabilities
 				// can fall back on it even if opening fails.
 				m_exchange_version = PS_EXCHANGE_VERSION.PS_EXCHANGE_2007;
-				RunspaceConfiguration runspaceConfiguration = (m_rs_config = RunspaceConfiguration.Create());
-				string name = "Microsoft.Exchange.Management.PowerShell.Admin";
-				ex = null;
-				m_psinfo = runspaceConfiguration.AddPSSnapIn(name, out ex);
+				m_rs_config = RunspaceConfiguration.Create();
+				m_psinfo = m_rs_config.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.Admin", out _);
 				m_run_space = RunspaceFactory.CreateRunspace(m_rs_config);
 				m_run_space.Open();
 				result = "ps_call_success";
@@ -619,7 +596,7 @@ internal partial class ps_calls : IDisposable
 		}
 		catch (Exception ex2)
 		{
-			result = string.Format("{0}{1}{2}", "ps_call_fail", "~", ex2.Message);
+			result = "ps_call_fail~" + ex2.Message;
 		}
 		m_logger.info_msg("--- init_exchange");
 		return result;
@@ -627,8 +604,6 @@ internal partial class ps_calls : IDisposable
 
 	public string is_ccr_active_node(string msg_parms)
 	{
-		bool flag = true;
-		StringBuilder stringBuilder = null;
 		// Both sides are lower-cased, so node names match regardless of case.
 		string text = msg_parms.ToLower();
 		string text2 = "ps_null_value";
@@ -642,10 +617,10 @@ internal partial class ps_calls : IDisposable
 			m_logger.info_msg("Command = Get-ClusteredMailboxServerStatus");
 			Command item = new Command("Get-ClusteredMailboxServerStatus");
 			pipeline.Commands.Add(item);
-			Collection<PSObject> collection = new Collection<PSObject>(pipeline.Invoke());
+			Collection<PSObject> collection = pipeline.Invoke();
 			// The reply's third field holds the Identity of the server whose list names the node,
 			// else of the last status object read, or "ps_null_value" when none was read.
-			if (check_invoke(pipeline) == flag)
+			if (check_invoke(pipeline))
 			{
 				for (int i = 0; i < collection.Count && !flag3 && !flag4; i++)
 				{
@@ -694,18 +669,9 @@ internal partial class ps_calls : IDisposable
 		}
 		if (flag2)
 		{
-			stringBuilder = new StringBuilder("ps_call_success");
+			StringBuilder stringBuilder = new StringBuilder("ps_call_success");
 			stringBuilder.Append("~");
-			string value;
-			if (flag3)
-			{
-				value = "ps_true";
-			}
-			else
-			{
-				value = "ps_false";
-			}
-			stringBuilder.Append(value);
+			stringBuilder.Append(flag3 ? "ps_true" : "ps_false");
 			stringBuilder.Append("~");
 			stringBuilder.Append(text2);
 			return stringBuilder.ToString();
@@ -722,7 +688,6 @@ internal partial class ps_calls : IDisposable
 	public unsafe string validate_configurator(string msg_parms)
 	{
 		m_logger.info_msg("+++ validate_configurator");
-		StringBuilder stringBuilder = null;
 		bool flag = true;
 		bool flag2 = true;
 		string text = "ps_true";
@@ -783,18 +748,9 @@ internal partial class ps_calls : IDisposable
 		m_logger.info_msg("--- validate_configurator");
 		if (flag)
 		{
-			stringBuilder = new StringBuilder("ps_call_success");
+			StringBuilder stringBuilder = new StringBuilder("ps_call_success");
 			stringBuilder.Append("~");
-			string value;
-			if (flag2)
-			{
-				value = "ps_true";
-			}
-			else
-			{
-				value = "ps_false";
-			}
-			stringBuilder.Append(value);
+			stringBuilder.Append(flag2 ? "ps_true" : "ps_false");
 			stringBuilder.Append("~");
 			stringBuilder.Append(text);
 			return stringBuilder.ToString();
@@ -804,8 +760,7 @@ internal partial class ps_calls : IDisposable
 
 	public string userLoginToExch2013(string msg_parms)
 	{
-		StringBuilder stringBuilder = null;
-		List<string> obj = new List<string>(new List<string>(msg_parms.Split('~')));
+		List<string> obj = new List<string>(msg_parms.Split('~'));
 		string text = obj[0];
 		string value = obj[1];
 		string value2 = obj[2];
@@ -814,7 +769,7 @@ internal partial class ps_calls : IDisposable
 		try
 		{
 			using Pipeline pipeline = m_run_space.CreatePipeline();
-			stringBuilder = new StringBuilder();
+			StringBuilder stringBuilder = new StringBuilder();
 			// Server, user and password are bound as script parameters, not spliced into the
 			// script text.
 			stringBuilder.Append("param($server, $username, $password)\r\n");
@@ -847,7 +802,7 @@ internal partial class ps_calls : IDisposable
 			command.Parameters.Add("username", value);
 			command.Parameters.Add("password", value2);
 			pipeline.Commands.Add(command);
-			Collection<PSObject> collection = new Collection<PSObject>(pipeline.Invoke());
+			pipeline.Invoke();
 			flag = check_invoke(pipeline);
 			pipeline.Stop();
 		}
@@ -870,7 +825,7 @@ internal partial class ps_calls : IDisposable
 	private unsafe void add_parameter(Command cmd, sbyte* parm_name, PSObject object_parm)
 	{
 		string name = new string(parm_name);
-		cmd.Parameters.Add(name, (object)object_parm);
+		cmd.Parameters.Add(name, object_parm);
 	}
 
 	private unsafe void add_parameter(Command cmd, sbyte* parm_name, string string__parm)
@@ -881,16 +836,14 @@ internal partial class ps_calls : IDisposable
 
 	private unsafe void add_parameter(Command cmd, sbyte* parm_name, sbyte* char_parm)
 	{
-		string empty2 = string.Empty;
 		string name = new string(parm_name);
-		empty2 = new string(char_parm);
-		cmd.Parameters.Add(name, (object)empty2);
+		cmd.Parameters.Add(name, new string(char_parm));
 	}
 
 	private unsafe void add_parameter(Command cmd, sbyte* parm_name, [MarshalAs(UnmanagedType.U1)] bool bool_value)
 	{
 		string name = new string(parm_name);
-		cmd.Parameters.Add(name, (object)bool_value);
+		cmd.Parameters.Add(name, bool_value);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -965,8 +918,7 @@ internal partial class ps_calls : IDisposable
 			while (enumerator.MoveNext())
 			{
 				DictionaryEntry dictionaryEntry = (DictionaryEntry)enumerator.Current;
-				string text = null;
-				text = $"Key: {dictionaryEntry.Key} :: Value: {dictionaryEntry.Value} ";
+				string text = $"Key: {dictionaryEntry.Key} :: Value: {dictionaryEntry.Value} ";
 				m_errors.Add(text);
 				m_logger.error_msg(text);
 			}
