@@ -54,36 +54,36 @@ internal partial class ps_calls : IDisposable
 	{
 		// msg_parms is "database~storeMailbox~target~rootFolder". Splitting happens before the
 		// try, so fewer than four fields throws to the caller.
-		List<string> list = new List<string>(msg_parms.Split('~'));
-		string text = list[0];
-		string text2 = list[1];
-		string text3 = list[2];
-		string text4 = list[3];
+		List<string> fields = new List<string>(msg_parms.Split('~'));
+		string source_database = fields[0];
+		string source_store_mailbox = fields[1];
+		string target_mailbox = fields[2];
+		string target_root_folder = fields[3];
 		// Errors are cleared per call, so an error reply describes only this call.
 		m_errors.Clear();
-		bool flag = false;
+		bool success = false;
 		try
 		{
 			using Pipeline pipeline = m_run_space.CreatePipeline();
 			Command command = new Command("New-MailboxRestoreRequest");
-			command.Parameters.Add(new CommandParameter("SourceDatabase", text));
-			command.Parameters.Add(new CommandParameter("SourceStoreMailbox", text2));
-			command.Parameters.Add(new CommandParameter("TargetMailbox", text3));
-			command.Parameters.Add(new CommandParameter("TargetRootFolder", text4));
+			command.Parameters.Add(new CommandParameter("SourceDatabase", source_database));
+			command.Parameters.Add(new CommandParameter("SourceStoreMailbox", source_store_mailbox));
+			command.Parameters.Add(new CommandParameter("TargetMailbox", target_mailbox));
+			command.Parameters.Add(new CommandParameter("TargetRootFolder", target_root_folder));
 			// This lets the restore target a mailbox whose legacy DN differs from the source store
 			// mailbox.
 			command.Parameters.Add(new CommandParameter("AllowLegacyDNMismatch", value: true));
 			pipeline.Commands.Add(command);
 			pipeline.Invoke();
-			flag = check_invoke(pipeline);
+			success = check_invoke(pipeline);
 			pipeline.Stop();
 		}
 		catch (Exception ex)
 		{
 			process_error(ex);
-			flag = false;
+			success = false;
 		}
-		if (flag)
+		if (success)
 		{
 			return "ps_call_success";
 		}
@@ -92,10 +92,10 @@ internal partial class ps_calls : IDisposable
 
 	public string get_database_guid(string db_name)
 	{
-		string text = null;
-		bool flag = true;
+		string guid = null;
+		bool had_error = true;
 		m_errors.Clear();
-		bool flag2 = false;
+		bool success = false;
 		try
 		{
 			using Pipeline pipeline = m_run_space.CreatePipeline();
@@ -105,19 +105,19 @@ internal partial class ps_calls : IDisposable
 			Collection<PSObject> collection = pipeline.Invoke();
 			if (check_invoke(pipeline))
 			{
-				flag = false;
+				had_error = false;
 				// An ambiguous identity is rejected rather than taking the first match.
 				if (collection.Count > 1)
 				{
-					flag2 = false;
+					success = false;
 				}
 				else
 				{
 					// A result set with no objects makes collection[0] throw, and that lands in
 					// the catch as an error reply. More than one match returns "ps_call_fail" with
 					// no message.
-					text = collection[0].Properties["GUID"].Value.ToString();
-					flag2 = true;
+					guid = collection[0].Properties["GUID"].Value.ToString();
+					success = true;
 				}
 			}
 			pipeline.Stop();
@@ -125,16 +125,16 @@ internal partial class ps_calls : IDisposable
 		catch (Exception ex)
 		{
 			process_error(ex);
-			flag2 = false;
-			flag = true;
+			success = false;
+			had_error = true;
 		}
-		if (flag2)
+		if (success)
 		{
 			StringBuilder stringBuilder = new StringBuilder("ps_call_success");
 			stringBuilder.Append("~");
-			stringBuilder.Append(text);
+			stringBuilder.Append(guid);
 			stringBuilder.Append("~");
-			stringBuilder.Append(flag ? "ps_true" : "ps_false");
+			stringBuilder.Append(had_error ? "ps_true" : "ps_false");
 			return stringBuilder.ToString();
 		}
 		return construct_error_message();
@@ -142,10 +142,10 @@ internal partial class ps_calls : IDisposable
 
 	public string get_database_type(string db_name)
 	{
-		bool flag2 = true;
+		bool had_error = true;
 		m_errors.Clear();
-		bool flag3 = false;
-		bool flag4 = false;
+		bool success = false;
+		bool is_recovery = false;
 		try
 		{
 			using Pipeline pipeline = m_run_space.CreatePipeline();
@@ -155,15 +155,15 @@ internal partial class ps_calls : IDisposable
 			Collection<PSObject> collection = pipeline.Invoke();
 			if (check_invoke(pipeline))
 			{
-				flag2 = false;
+				had_error = false;
 				if (collection.Count > 1)
 				{
-					flag3 = false;
+					success = false;
 				}
 				else
 				{
-					flag4 = Convert.ToBoolean(collection[0].Properties["Recovery"].Value);
-					flag3 = true;
+					is_recovery = Convert.ToBoolean(collection[0].Properties["Recovery"].Value);
+					success = true;
 				}
 			}
 			pipeline.Stop();
@@ -171,16 +171,16 @@ internal partial class ps_calls : IDisposable
 		catch (Exception ex)
 		{
 			process_error(ex);
-			flag3 = false;
-			flag2 = true;
+			success = false;
+			had_error = true;
 		}
-		if (flag3)
+		if (success)
 		{
 			StringBuilder stringBuilder = new StringBuilder("ps_call_success");
 			stringBuilder.Append("~");
-			stringBuilder.Append(flag4 ? "ps_true" : "ps_false");
+			stringBuilder.Append(is_recovery ? "ps_true" : "ps_false");
 			stringBuilder.Append("~");
-			stringBuilder.Append(flag2 ? "ps_true" : "ps_false");
+			stringBuilder.Append(had_error ? "ps_true" : "ps_false");
 			return stringBuilder.ToString();
 		}
 		return construct_error_message();
@@ -188,9 +188,9 @@ internal partial class ps_calls : IDisposable
 
 	public string get_mailbox_dbname(string msg_parms)
 	{
-		string text = null;
+		string database = null;
 		m_errors.Clear();
-		bool flag = false;
+		bool success = false;
 		try
 		{
 			using Pipeline pipeline = m_run_space.CreatePipeline();
@@ -198,23 +198,23 @@ internal partial class ps_calls : IDisposable
 			command.Parameters.Add(new CommandParameter("Identity", msg_parms));
 			pipeline.Commands.Add(command);
 			Collection<PSObject> collection = pipeline.Invoke();
-			flag = check_invoke(pipeline);
-			if (flag)
+			success = check_invoke(pipeline);
+			if (success)
 			{
-				text = collection[0].Properties["database"].Value.ToString();
+				database = collection[0].Properties["database"].Value.ToString();
 			}
 			pipeline.Stop();
 		}
 		catch (Exception ex)
 		{
 			process_error(ex);
-			flag = false;
+			success = false;
 		}
-		if (flag)
+		if (success)
 		{
 			StringBuilder stringBuilder = new StringBuilder("ps_call_success");
 			stringBuilder.Append("~");
-			stringBuilder.Append(text);
+			stringBuilder.Append(database);
 			return stringBuilder.ToString();
 		}
 		return construct_error_message();
@@ -224,13 +224,13 @@ internal partial class ps_calls : IDisposable
 	{
 		// Expects at least two '~'-separated fields. Indexing happens outside the try, so a
 		// missing field throws to the caller.
-		List<string> obj = new List<string>(msg_parms.Split('~'));
-		string identity = obj[0];
-		string text = obj[1];
-		bool flag2 = true;
+		List<string> fields = new List<string>(msg_parms.Split('~'));
+		string identity = fields[0];
+		string text = fields[1];
+		bool had_error = true;
 		m_errors.Clear();
-		bool flag3 = false;
-		string text2 = null;
+		bool success = false;
+		string mailbox_guid = null;
 		try
 		{
 			using Pipeline pipeline = m_run_space.CreatePipeline();
@@ -238,27 +238,27 @@ internal partial class ps_calls : IDisposable
 			command.Parameters.Add(new CommandParameter("Identity", identity));
 			pipeline.Commands.Add(command);
 			Collection<PSObject> collection = pipeline.Invoke();
-			flag3 = check_invoke(pipeline);
-			if (flag3)
+			success = check_invoke(pipeline);
+			if (success)
 			{
-				flag2 = false;
-				text2 = collection[0].Properties["MailboxGuid"].Value.ToString();
+				had_error = false;
+				mailbox_guid = collection[0].Properties["MailboxGuid"].Value.ToString();
 			}
 			pipeline.Stop();
 		}
 		catch (Exception ex)
 		{
 			process_error(ex);
-			flag3 = false;
-			flag2 = true;
+			success = false;
+			had_error = true;
 		}
-		if (flag3)
+		if (success)
 		{
 			StringBuilder stringBuilder = new StringBuilder("ps_call_success");
 			stringBuilder.Append("~");
-			stringBuilder.Append(text2);
+			stringBuilder.Append(mailbox_guid);
 			stringBuilder.Append("~");
-			stringBuilder.Append(flag2 ? "ps_true" : "ps_false");
+			stringBuilder.Append(had_error ? "ps_true" : "ps_false");
 			return stringBuilder.ToString();
 		}
 		return construct_error_message();
@@ -268,7 +268,7 @@ internal partial class ps_calls : IDisposable
 	{
 		StringBuilder stringBuilder = new StringBuilder("ps_call_success");
 		m_errors.Clear();
-		bool flag2 = false;
+		bool success = false;
 		try
 		{
 			using Pipeline pipeline = m_run_space.CreatePipeline();
@@ -276,8 +276,8 @@ internal partial class ps_calls : IDisposable
 			command.Parameters.Add(new CommandParameter("Database", db_name));
 			pipeline.Commands.Add(command);
 			Collection<PSObject> collection = pipeline.Invoke();
-			flag2 = check_invoke(pipeline);
-			if (flag2)
+			success = check_invoke(pipeline);
+			if (success)
 			{
 				// Each mailbox adds five fields:
 				// "~DisplayName~LegacyDN~TotalItemSize~ItemCount~true|false". A null field becomes
@@ -344,9 +344,9 @@ internal partial class ps_calls : IDisposable
 		catch (Exception ex)
 		{
 			process_error(ex);
-			flag2 = false;
+			success = false;
 		}
-		if (flag2)
+		if (success)
 		{
 			m_logger.info_msg($"Collect mailbox parameters: {stringBuilder}");
 			return stringBuilder.ToString();
@@ -368,53 +368,53 @@ internal partial class ps_calls : IDisposable
 		}
 		// The directory lookups up to the group loop run outside the try, so their exceptions
 		// reach the caller instead of becoming ps_false.
-		SecurityIdentifier securityIdentifier = new SecurityIdentifier(WellKnownSidType.BuiltinBackupOperatorsSid, null);
-		string text = securityIdentifier.ToString();
-		string text2 = securityIdentifier.Translate(typeof(NTAccount)).ToString();
+		SecurityIdentifier backup_operators = new SecurityIdentifier(WellKnownSidType.BuiltinBackupOperatorsSid, null);
+		string backup_operators_sid = backup_operators.ToString();
+		string backup_operators_name = backup_operators.Translate(typeof(NTAccount)).ToString();
 		// Translate gives "DOMAIN\Name". Everything up to the backslash is dropped, and with no
 		// backslash IndexOf gives -1, so nothing is removed.
-		int num = text2.IndexOf('\\') + 1;
-		text2 = text2.Remove(0, num);
-		m_logger.info_msg($"BuiltinBackupOperatorsSid: {securityIdentifier}");
-		m_logger.info_msg($"Backup Operator name is {text2}");
-		List<string> list = new List<string>();
-		List<string> list2 = new List<string>();
-		string text3 = "LDAP://" + UserPrincipal.Current.DistinguishedName;
-		m_logger.info_msg($"DistinguishedName: {text3}");
-		string text4 = "LDAP://" + UserPrincipal.Current.Sid;
-		m_logger.info_msg($"UserPrincipal SID: {text4}");
-		foreach (string item in new DirectorySearcher(new DirectoryEntry(text3)).FindOne().Properties["memberOf"])
+		int name_start = backup_operators_name.IndexOf('\\') + 1;
+		backup_operators_name = backup_operators_name.Remove(0, name_start);
+		m_logger.info_msg($"BuiltinBackupOperatorsSid: {backup_operators}");
+		m_logger.info_msg($"Backup Operator name is {backup_operators_name}");
+		List<string> groups = new List<string>();
+		List<string> roles = new List<string>();
+		string user_path = "LDAP://" + UserPrincipal.Current.DistinguishedName;
+		m_logger.info_msg($"DistinguishedName: {user_path}");
+		string user_sid_path = "LDAP://" + UserPrincipal.Current.Sid;
+		m_logger.info_msg($"UserPrincipal SID: {user_sid_path}");
+		foreach (string group_dn in new DirectorySearcher(new DirectoryEntry(user_path)).FindOne().Properties["memberOf"])
 		{
-			m_logger.info_msg($"Member of: {item}");
-			DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://" + item);
-			m_logger.info_msg($"Group name: {directoryEntry.Name}");
+			m_logger.info_msg($"Member of: {group_dn}");
+			DirectoryEntry group = new DirectoryEntry("LDAP://" + group_dn);
+			m_logger.info_msg($"Group name: {group.Name}");
 			// Name looks like "CN=Organization Management". Cutting through the last '=' leaves
 			// "Organization Management" for the comparisons below.
-			num = directoryEntry.Name.LastIndexOf('=') + 1;
-			string text5 = directoryEntry.Name.Remove(0, num);
-			list.Add(text5);
-			if (string.Compare(text5, "Garladex Roles", StringComparison.OrdinalIgnoreCase) == 0)
+			name_start = group.Name.LastIndexOf('=') + 1;
+			string group_name = group.Name.Remove(0, name_start);
+			groups.Add(group_name);
+			if (string.Compare(group_name, "Garladex Roles", StringComparison.OrdinalIgnoreCase) == 0)
 			{
 				// msExchUserBL lists the role assignments that point at this group, and each
 				// assignment's msExchRoleLink names one role.
-				foreach (string item2 in new DirectorySearcher(directoryEntry).FindOne().Properties["msExchUserBL"])
+				foreach (string role_assignment in new DirectorySearcher(group).FindOne().Properties["msExchUserBL"])
 				{
-					m_logger.info_msg($"Role Assignment: {item2}");
-					foreach (string item3 in new DirectorySearcher(new DirectoryEntry("LDAP://" + item2)).FindOne().Properties["msExchRoleLink"])
+					m_logger.info_msg($"Role Assignment: {role_assignment}");
+					foreach (string role_dn in new DirectorySearcher(new DirectoryEntry("LDAP://" + role_assignment)).FindOne().Properties["msExchRoleLink"])
 					{
-						m_logger.info_msg($"Role: {item3}");
-						DirectoryEntry directoryEntry2 = new DirectoryEntry("LDAP://" + item3);
-						list2.Add(directoryEntry2.Name.Remove(0, directoryEntry2.Name.LastIndexOf('=') + 1));
+						m_logger.info_msg($"Role: {role_dn}");
+						DirectoryEntry role_entry = new DirectoryEntry("LDAP://" + role_dn);
+						roles.Add(role_entry.Name.Remove(0, role_entry.Name.LastIndexOf('=') + 1));
 					}
 				}
 			}
 			// The group's SID string is added next to its name, so the Backup Operators check
 			// below can match by SID when the translated name differs.
-			SecurityIdentifier securityIdentifier2 = new SecurityIdentifier((byte[])directoryEntry.Properties["objectSid"][0], 0);
-			m_logger.info_msg($"Group SID: {securityIdentifier2}");
-			list.Add(securityIdentifier2.ToString());
+			SecurityIdentifier group_sid = new SecurityIdentifier((byte[])group.Properties["objectSid"][0], 0);
+			m_logger.info_msg($"Group SID: {group_sid}");
+			groups.Add(group_sid.ToString());
 		}
-		string text6 = msg_parms;
+		string exchange_version = msg_parms;
 		m_logger.info_msg("Exchange version parameter: " + msg_parms);
 		// With no version given, it falls back to the version init_exchange recorded, and to 2007
 		// when none was recorded.
@@ -423,144 +423,144 @@ internal partial class ps_calls : IDisposable
 			switch (m_exchange_version)
 			{
 			case PS_EXCHANGE_VERSION.PS_EXCHANGE_2007:
-				text6 = "ps_exchange_2007";
+				exchange_version = "ps_exchange_2007";
 				break;
 			case PS_EXCHANGE_VERSION.PS_EXCHANGE_2010:
-				text6 = "ps_exchange_2010";
+				exchange_version = "ps_exchange_2010";
 				break;
 			case PS_EXCHANGE_VERSION.PS_EXCHANGE_2013:
-				text6 = "ps_exchange_2013";
+				exchange_version = "ps_exchange_2013";
 				break;
 			default:
-				text6 = "ps_exchange_2007";
+				exchange_version = "ps_exchange_2007";
 				break;
 			}
-			m_logger.info_msg("Exchange version set to " + text6);
+			m_logger.info_msg("Exchange version set to " + exchange_version);
 		}
-		bool flag = true;
-		bool flag2 = false;
+		bool success = true;
+		bool has_capabilities = false;
 		m_errors.Clear();
 		try
 		{
-			int num2 = 0;
+			int score = 0;
 			if (is_parent_child_domain())
 			{
 				// -1 has every bit set, so every mask test below passes and a child domain always
 				// reports ps_true.
-				num2 = -1;
+				score = -1;
 				m_logger.info_msg("In a child domain context - bypassing check for group memberships.");
 			}
-			foreach (string item4 in list)
+			foreach (string group_name in groups)
 			{
-				if (string.Compare(item4, "Garladex Roles", StringComparison.OrdinalIgnoreCase) == 0)
+				if (string.Compare(group_name, "Garladex Roles", StringComparison.OrdinalIgnoreCase) == 0)
 				{
-					int num3 = 0;
-					foreach (string item5 in list2)
+					int role_mask = 0;
+					foreach (string role_name in roles)
 					{
-						if (string.Compare(item5, "Database Copies", StringComparison.OrdinalIgnoreCase) == 0)
+						if (string.Compare(role_name, "Database Copies", StringComparison.OrdinalIgnoreCase) == 0)
 						{
-							num3 |= 1;
+							role_mask |= 1;
 						}
-						else if (string.Compare(item5, "Databases", StringComparison.OrdinalIgnoreCase) == 0)
+						else if (string.Compare(role_name, "Databases", StringComparison.OrdinalIgnoreCase) == 0)
 						{
-							num3 |= 2;
+							role_mask |= 2;
 						}
-						else if (string.Compare(item5, "Disaster Recovery", StringComparison.OrdinalIgnoreCase) == 0)
+						else if (string.Compare(role_name, "Disaster Recovery", StringComparison.OrdinalIgnoreCase) == 0)
 						{
-							num3 |= 4;
+							role_mask |= 4;
 						}
-						else if (string.Compare(item5, "Mail Recipient Creation", StringComparison.OrdinalIgnoreCase) == 0)
+						else if (string.Compare(role_name, "Mail Recipient Creation", StringComparison.OrdinalIgnoreCase) == 0)
 						{
-							num3 |= 8;
+							role_mask |= 8;
 						}
-						else if (string.Compare(item5, "Mail Recipients", StringComparison.OrdinalIgnoreCase) == 0)
+						else if (string.Compare(role_name, "Mail Recipients", StringComparison.OrdinalIgnoreCase) == 0)
 						{
-							num3 |= 0x10;
+							role_mask |= 0x10;
 						}
-						else if (string.Compare(item5, "View-Only Configuration", StringComparison.OrdinalIgnoreCase) == 0)
+						else if (string.Compare(role_name, "View-Only Configuration", StringComparison.OrdinalIgnoreCase) == 0)
 						{
-							num3 |= 0x20;
+							role_mask |= 0x20;
 						}
-						else if (string.Compare(item5, "View-Only Recipients", StringComparison.OrdinalIgnoreCase) == 0)
+						else if (string.Compare(role_name, "View-Only Recipients", StringComparison.OrdinalIgnoreCase) == 0)
 						{
-							num3 |= 0x40;
+							role_mask |= 0x40;
 						}
 					}
 					// Garladex Roles counts only when all seven roles are linked (bits 0x01..0x40
 					// = 127). Six of seven leaves the score unchanged.
-					if ((num3 & 0x7F) == 127)
+					if ((role_mask & 0x7F) == 127)
 					{
-						num2 |= 1;
-						m_logger.info_msg("   Adding: Garladex Roles (" + 1 + ") = " + num2);
+						score |= 1;
+						m_logger.info_msg("   Adding: Garladex Roles (" + 1 + ") = " + score);
 					}
 					else
 					{
-						m_logger.info_msg("   Skip adding Garladex Roles: required roles (" + 127 + ") are not assigned (" + num3 + ")");
+						m_logger.info_msg("   Skip adding Garladex Roles: required roles (" + 127 + ") are not assigned (" + role_mask + ")");
 					}
 				}
-				else if (string.Compare(item4, text2, StringComparison.OrdinalIgnoreCase) == 0)
+				else if (string.Compare(group_name, backup_operators_name, StringComparison.OrdinalIgnoreCase) == 0)
 				{
-					num2 |= 2;
-					m_logger.info_msg("   Adding: Backup Operators (" + 2 + ") = " + num2);
+					score |= 2;
+					m_logger.info_msg("   Adding: Backup Operators (" + 2 + ") = " + score);
 				}
-				else if (string.Compare(item4, text, StringComparison.OrdinalIgnoreCase) == 0)
+				else if (string.Compare(group_name, backup_operators_sid, StringComparison.OrdinalIgnoreCase) == 0)
 				{
-					num2 |= 2;
-					m_logger.info_msg("   Adding: Backup Operators via SID (" + 2 + ") = " + num2);
+					score |= 2;
+					m_logger.info_msg("   Adding: Backup Operators via SID (" + 2 + ") = " + score);
 				}
-				else if (string.Compare(item4, "Exchange Organization Administrators", StringComparison.OrdinalIgnoreCase) == 0)
+				else if (string.Compare(group_name, "Exchange Organization Administrators", StringComparison.OrdinalIgnoreCase) == 0)
 				{
-					num2 |= 4;
-					m_logger.info_msg("   Adding: Exchange Organization Administrators (" + 4 + ") = " + num2);
+					score |= 4;
+					m_logger.info_msg("   Adding: Exchange Organization Administrators (" + 4 + ") = " + score);
 				}
-				else if (string.Compare(item4, "Organization Management", StringComparison.OrdinalIgnoreCase) == 0)
+				else if (string.Compare(group_name, "Organization Management", StringComparison.OrdinalIgnoreCase) == 0)
 				{
-					num2 |= 8;
-					m_logger.info_msg("   Adding: Organization Management (" + 8 + ") = " + num2);
+					score |= 8;
+					m_logger.info_msg("   Adding: Organization Management (" + 8 + ") = " + score);
 				}
-				else if (string.Compare(item4, "Exchange Servers", StringComparison.OrdinalIgnoreCase) == 0)
+				else if (string.Compare(group_name, "Exchange Servers", StringComparison.OrdinalIgnoreCase) == 0)
 				{
-					num2 |= 0x10;
-					m_logger.info_msg("   Adding: Exchange Servers (" + 16 + ") = " + num2);
+					score |= 0x10;
+					m_logger.info_msg("   Adding: Exchange Servers (" + 16 + ") = " + score);
 				}
-				else if (string.Compare(item4, "Exchange Trusted Subsystem", StringComparison.OrdinalIgnoreCase) == 0)
+				else if (string.Compare(group_name, "Exchange Trusted Subsystem", StringComparison.OrdinalIgnoreCase) == 0)
 				{
-					num2 |= 0x20;
-					m_logger.info_msg("   Adding: Exchange Trusted Subsystem (" + 32 + ") = " + num2);
+					score |= 0x20;
+					m_logger.info_msg("   Adding: Exchange Trusted Subsystem (" + 32 + ") = " + score);
 				}
 			}
-			m_logger.info_msg("   Checking mask: " + num2 + ", Exchange version: " + text6);
+			m_logger.info_msg("   Checking mask: " + score + ", Exchange version: " + exchange_version);
 			// Passing needs a whole set of bits, not any one of them. For 2007, 0x16 (22) is
 			// Backup Operators(2) + Exchange Organization Administrators(4) + Exchange
 			// Servers(0x10). Otherwise any of three sets passes: 0x1A (26) is 2+8+0x10, 0x38 (56)
 			// is Organization Management(8) + Exchange Servers(0x10) + Exchange Trusted
 			// Subsystem(0x20), and 0x31 (49) is Garladex Roles(1) + 0x10 + 0x20.
-			if ((text6 == "ps_exchange_2007") ? ((num2 & 0x16) == 22) : ((num2 & 0x1A) == 26 || (num2 & 0x38) == 56 || (num2 & 0x31) == 49))
+			if ((exchange_version == "ps_exchange_2007") ? ((score & 0x16) == 22) : ((score & 0x1A) == 26 || (score & 0x38) == 56 || (score & 0x31) == 49))
 			{
-				flag2 = true;
-				m_logger.info_msg($"   HAS capabilites, score = {num2}");
+				has_capabilities = true;
+				m_logger.info_msg($"   HAS capabilites, score = {score}");
 			}
 			else
 			{
-				m_logger.info_msg($"   DOES NOT HAVE capabilites, score = {num2}");
+				m_logger.info_msg($"   DOES NOT HAVE capabilites, score = {score}");
 			}
 		}
 		catch (Exception ex)
 		{
 			m_logger.info_msg("Exception occurred, continuing as NOT having extended capabilites");
 			m_logger.info_msg(ex.Message);
-			flag2 = false;
-			// flag is never false here, so this method always answers
+			has_capabilities = false;
+			// success is never false here, so this method always answers
 			// "ps_call_success~ps_true|ps_false" and never builds an error reply.
-			flag = true;
+			success = true;
 		}
 		m_logger.info_msg("--- has_extended_capabilities");
-		if (flag)
+		if (success)
 		{
-			StringBuilder stringBuilder2 = new StringBuilder("ps_call_success");
-			stringBuilder2.Append("~");
-			stringBuilder2.Append(flag2 ? "ps_true" : "ps_false");
-			return stringBuilder2.ToString();
+			StringBuilder stringBuilder = new StringBuilder("ps_call_success");
+			stringBuilder.Append("~");
+			stringBuilder.Append(has_capabilities ? "ps_true" : "ps_false");
+			return stringBuilder.ToString();
 		}
 		return construct_error_message();
 	}
@@ -594,9 +594,9 @@ internal partial class ps_calls : IDisposable
 				return init_exchange_remote(msg_parms);
 			}
 		}
-		catch (Exception ex2)
+		catch (Exception ex)
 		{
-			result = "ps_call_fail~" + ex2.Message;
+			result = "ps_call_fail~" + ex.Message;
 		}
 		m_logger.info_msg("--- init_exchange");
 		return result;
@@ -605,53 +605,53 @@ internal partial class ps_calls : IDisposable
 	public string is_ccr_active_node(string msg_parms)
 	{
 		// Both sides are lower-cased, so node names match regardless of case.
-		string text = msg_parms.ToLower();
-		string text2 = "ps_null_value";
+		string node_name = msg_parms.ToLower();
+		string evs = "ps_null_value";
 		m_errors.Clear();
-		bool flag2 = false;
-		bool flag3 = false;
-		bool flag4 = false;
+		bool success = false;
+		bool is_active = false;
+		bool is_passive = false;
 		try
 		{
 			using Pipeline pipeline = m_run_space.CreatePipeline();
 			m_logger.info_msg("Command = Get-ClusteredMailboxServerStatus");
-			Command item = new Command("Get-ClusteredMailboxServerStatus");
-			pipeline.Commands.Add(item);
+			Command command = new Command("Get-ClusteredMailboxServerStatus");
+			pipeline.Commands.Add(command);
 			Collection<PSObject> collection = pipeline.Invoke();
 			// The reply's third field holds the Identity of the server whose list names the node,
 			// else of the last status object read, or "ps_null_value" when none was read.
 			if (check_invoke(pipeline))
 			{
-				for (int i = 0; i < collection.Count && !flag3 && !flag4; i++)
+				for (int i = 0; i < collection.Count && !is_active && !is_passive; i++)
 				{
-					text2 = collection[i].Properties["Identity"].Value.ToString();
-					string[] array = (string[])collection[i].Properties["OperationalMachines"].Value;
-					for (int j = 0; j < array.Length; j++)
+					evs = collection[i].Properties["Identity"].Value.ToString();
+					string[] machines = (string[])collection[i].Properties["OperationalMachines"].Value;
+					for (int j = 0; j < machines.Length; j++)
 					{
-						string text3 = array[j].ToLower();
-						m_logger.info_msg($"    server_name = {text}, node_info {j} = {text3}");
+						string machine = machines[j].ToLower();
+						m_logger.info_msg($"    server_name = {node_name}, node_info {j} = {machine}");
 						// An entry with no '<' that equals the server is passive and ends the scan.
 						// Otherwise the text before '<' is the node and the text after it must
 						// contain "active".
-						int num = text3.IndexOf('<');
-						if (num == -1)
+						int state_start = machine.IndexOf('<');
+						if (state_start == -1)
 						{
-							if (text == text3)
+							if (node_name == machine)
 							{
-								m_logger.info_msg($"    {text} is passive");
-								flag4 = true;
+								m_logger.info_msg($"    {node_name} is passive");
+								is_passive = true;
 								break;
 							}
 							continue;
 						}
-						if (text != text3.Substring(0, num).Trim())
+						if (node_name != machine.Substring(0, state_start).Trim())
 						{
 							continue;
 						}
-						if (text3.Substring(num + 1).Contains("active"))
+						if (machine.Substring(state_start + 1).Contains("active"))
 						{
-							flag3 = true;
-							m_logger.info_msg($"    {text} is active, evs is {text2}");
+							is_active = true;
+							m_logger.info_msg($"    {node_name} is active, evs is {evs}");
 							break;
 						}
 					}
@@ -660,20 +660,20 @@ internal partial class ps_calls : IDisposable
 			pipeline.Stop();
 			// This is set even when check_invoke failed, so shell errors give success with
 			// ps_false rather than an error reply.
-			flag2 = true;
+			success = true;
 		}
 		catch (Exception ex)
 		{
 			process_error(ex);
-			flag2 = false;
+			success = false;
 		}
-		if (flag2)
+		if (success)
 		{
 			StringBuilder stringBuilder = new StringBuilder("ps_call_success");
 			stringBuilder.Append("~");
-			stringBuilder.Append(flag3 ? "ps_true" : "ps_false");
+			stringBuilder.Append(is_active ? "ps_true" : "ps_false");
 			stringBuilder.Append("~");
-			stringBuilder.Append(text2);
+			stringBuilder.Append(evs);
 			return stringBuilder.ToString();
 		}
 		return construct_error_message();
@@ -688,9 +688,9 @@ internal partial class ps_calls : IDisposable
 	public unsafe string validate_configurator(string msg_parms)
 	{
 		m_logger.info_msg("+++ validate_configurator");
-		bool flag = true;
-		bool flag2 = true;
-		string text = "ps_true";
+		bool success = true;
+		bool passed = true;
+		string reason = "ps_true";
 		m_errors.Clear();
 		try
 		{
@@ -703,37 +703,37 @@ internal partial class ps_calls : IDisposable
 			// atoi reads only the leading digits, so "15.0" gives 15 and a non-numeric string
 			// gives 0. The buffer is freed right after, so ptr must not be used again.
 			sbyte* ptr = (sbyte*)Marshal.StringToHGlobalAnsi(msg_parms).ToPointer();
-			int num = atoi(ptr);
+			int version = atoi(ptr);
 			Marshal.FreeHGlobal(new IntPtr(ptr));
 			// Below 14 only the Domain Admins check applies. At 14 or more, Organization
 			// Management membership is required as well.
-			if (num >= 14)
+			if (version >= 14)
 			{
 				m_logger.info_msg("  Checking for Organization Management permissions");
-				List<string> list = new List<string>();
+				List<string> groups = new List<string>();
 				// A negative count from get_users_groups is treated as failure and turned into the
 				// reply text by the catch below.
-				if (get_users_groups(list) < 0)
+				if (get_users_groups(groups) < 0)
 				{
 					throw new Exception("Unable to obtain group memberships.");
 				}
-				flag2 = false;
-				foreach (string item in list)
+				passed = false;
+				foreach (string group in groups)
 				{
-					m_logger.info_msg("    " + item);
-					if (string.Compare(item, "Organization Management", StringComparison.OrdinalIgnoreCase) == 0)
+					m_logger.info_msg("    " + group);
+					if (string.Compare(group, "Organization Management", StringComparison.OrdinalIgnoreCase) == 0)
 					{
-						flag2 = true;
+						passed = true;
 						m_logger.info_msg("   User has Organization Management");
 						break;
 					}
 				}
-				if (!flag2)
+				if (!passed)
 				{
 					// The third reply field is "ps_true" when every check passes, and otherwise
 					// the reason the check failed.
-					text = "Current user does not have Organization Management group membership.";
-					m_logger.info_msg("   " + text);
+					reason = "Current user does not have Organization Management group membership.";
+					m_logger.info_msg("   " + reason);
 				}
 			}
 		}
@@ -741,18 +741,18 @@ internal partial class ps_calls : IDisposable
 		{
 			m_logger.info_msg("Exception occurred, continuing as NOT having required capabilites");
 			m_logger.info_msg(ex.Message);
-			text = ex.Message;
-			flag2 = false;
-			flag = true;
+			reason = ex.Message;
+			passed = false;
+			success = true;
 		}
 		m_logger.info_msg("--- validate_configurator");
-		if (flag)
+		if (success)
 		{
 			StringBuilder stringBuilder = new StringBuilder("ps_call_success");
 			stringBuilder.Append("~");
-			stringBuilder.Append(flag2 ? "ps_true" : "ps_false");
+			stringBuilder.Append(passed ? "ps_true" : "ps_false");
 			stringBuilder.Append("~");
-			stringBuilder.Append(text);
+			stringBuilder.Append(reason);
 			return stringBuilder.ToString();
 		}
 		return construct_error_message();
@@ -760,12 +760,12 @@ internal partial class ps_calls : IDisposable
 
 	public string userLoginToExch2013(string msg_parms)
 	{
-		List<string> obj = new List<string>(msg_parms.Split('~'));
-		string text = obj[0];
-		string value = obj[1];
-		string value2 = obj[2];
+		List<string> fields = new List<string>(msg_parms.Split('~'));
+		string server = fields[0];
+		string username = fields[1];
+		string password = fields[2];
 		m_errors.Clear();
-		bool flag = false;
+		bool success = false;
 		try
 		{
 			using Pipeline pipeline = m_run_space.CreatePipeline();
@@ -798,20 +798,20 @@ internal partial class ps_calls : IDisposable
 			stringBuilder.Append("} else {\r\nWrite-Warning \"Cannot login with the $username");
 			stringBuilder.Append(" to the OWA page.\"\r\n}\r\n");
 			Command command = new Command(stringBuilder.ToString(), isScript: true);
-			command.Parameters.Add("server", text);
-			command.Parameters.Add("username", value);
-			command.Parameters.Add("password", value2);
+			command.Parameters.Add("server", server);
+			command.Parameters.Add("username", username);
+			command.Parameters.Add("password", password);
 			pipeline.Commands.Add(command);
 			pipeline.Invoke();
-			flag = check_invoke(pipeline);
+			success = check_invoke(pipeline);
 			pipeline.Stop();
 		}
 		catch (Exception ex)
 		{
 			process_error(ex);
-			flag = false;
+			success = false;
 		}
-		if (flag)
+		if (success)
 		{
 			return "ps_call_success";
 		}
@@ -847,15 +847,15 @@ internal partial class ps_calls : IDisposable
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	private bool check_invoke(Pipeline pipeLine)
+	private bool check_invoke(Pipeline pipeline)
 	{
 		// Any error record fails the call, but only the first record is read into m_errors.
-		if (pipeLine.Error.Count > 0)
+		if (pipeline.Error.Count > 0)
 		{
-			object obj = pipeLine.Error.Read();
-			if (obj != null)
+			object error = pipeline.Error.Read();
+			if (error != null)
 			{
-				ErrorRecord errorRecord = (ErrorRecord)((PSObject)obj).BaseObject;
+				ErrorRecord errorRecord = (ErrorRecord)((PSObject)error).BaseObject;
 				m_errors.Add(errorRecord.Exception.Message);
 				m_logger.info_msg("ERROR: " + errorRecord.Exception.Message);
 				m_logger.info_msg("ERROR: Category Info: " + errorRecord.CategoryInfo);
@@ -870,14 +870,14 @@ internal partial class ps_calls : IDisposable
 	{
 		// With no recorded errors the reply is just "ps_call_fail".
 		StringBuilder stringBuilder = new StringBuilder("ps_call_fail");
-		int num = 0;
+		int index = 0;
 		if (0 < m_errors.Count)
 		{
 			while (true)
 			{
 				stringBuilder.Append("~");
-				stringBuilder.Append(m_errors[num]);
-				if (++num >= m_errors.Count)
+				stringBuilder.Append(m_errors[index]);
+				if (++index >= m_errors.Count)
 				{
 					break;
 				}
@@ -918,9 +918,9 @@ internal partial class ps_calls : IDisposable
 			while (enumerator.MoveNext())
 			{
 				DictionaryEntry dictionaryEntry = (DictionaryEntry)enumerator.Current;
-				string text = $"Key: {dictionaryEntry.Key} :: Value: {dictionaryEntry.Value} ";
-				m_errors.Add(text);
-				m_logger.error_msg(text);
+				string entry_text = $"Key: {dictionaryEntry.Key} :: Value: {dictionaryEntry.Value} ";
+				m_errors.Add(entry_text);
+				m_logger.error_msg(entry_text);
 			}
 		}
 		finally
@@ -942,10 +942,10 @@ internal partial class ps_calls : IDisposable
 		DirectoryContext context = new DirectoryContext(DirectoryContextType.Domain, domainName);
 		DirectoryEntry directoryEntry = Domain.GetDomain(context).GetDirectoryEntry();
 		SecurityIdentifier domainSid = new SecurityIdentifier((byte[])directoryEntry.Properties["objectSid"].Value, 0);
-		SecurityIdentifier securityIdentifier = new SecurityIdentifier(WellKnownSidType.AccountDomainAdminsSid, domainSid);
+		SecurityIdentifier domain_admins = new SecurityIdentifier(WellKnownSidType.AccountDomainAdminsSid, domainSid);
 		WindowsIdentity current = WindowsIdentity.GetCurrent();
 		WindowsPrincipal windowsPrincipal = new WindowsPrincipal(current);
-		return windowsPrincipal.IsInRole(securityIdentifier);
+		return windowsPrincipal.IsInRole(domain_admins);
 	}
 
 	/// <summary>

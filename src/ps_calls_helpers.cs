@@ -24,38 +24,38 @@ internal partial class ps_calls
 		m_logger.info_msg("+++ init_exchange_remote");
 		m_exchange_version = ((msg_parms == "ps_exchange_2010") ? PS_EXCHANGE_VERSION.PS_EXCHANGE_2010 : PS_EXCHANGE_VERSION.PS_EXCHANGE_2013);
 		m_errors.Clear();
-		bool flag = false;
+		bool success = false;
 		try
 		{
 			m_run_space = RunspaceFactory.CreateRunspace();
 			m_run_space.Open();
 			// The Exchange server is this computer, reached by its fully qualified domain name.
 			IPGlobalProperties properties = IPGlobalProperties.GetIPGlobalProperties();
-			string text = (string.IsNullOrEmpty(properties.DomainName) ? properties.HostName : (properties.HostName + "." + properties.DomainName));
+			string server_name = (string.IsNullOrEmpty(properties.DomainName) ? properties.HostName : (properties.HostName + "." + properties.DomainName));
 			using Pipeline pipeline = m_run_space.CreatePipeline();
 			Command command = new Command("New-PSSession");
 			command.Parameters.Add(new CommandParameter("ConfigurationName", "Microsoft.Exchange"));
-			command.Parameters.Add(new CommandParameter("ConnectionUri", "http://" + text + "/PowerShell/"));
+			command.Parameters.Add(new CommandParameter("ConnectionUri", "http://" + server_name + "/PowerShell/"));
 			command.Parameters.Add(new CommandParameter("Authentication", "Kerberos"));
 			pipeline.Commands.Add(command);
 			Collection<PSObject> collection = pipeline.Invoke();
-			flag = check_invoke(pipeline);
+			success = check_invoke(pipeline);
 			pipeline.Stop();
-			if (flag)
+			if (success)
 			{
 				m_remote_session = collection[0];
-				Command command2 = new Command("Import-PSSession");
-				command2.Parameters.Add(new CommandParameter("Session", m_remote_session));
-				flag = invoke_command(m_run_space.CreatePipeline(), command2);
+				Command import_command = new Command("Import-PSSession");
+				import_command.Parameters.Add(new CommandParameter("Session", m_remote_session));
+				success = invoke_command(m_run_space.CreatePipeline(), import_command);
 			}
 		}
 		catch (Exception ex)
 		{
 			process_error(ex);
-			flag = false;
+			success = false;
 		}
 		m_logger.info_msg("--- init_exchange_remote");
-		if (flag)
+		if (success)
 		{
 			return "ps_call_success";
 		}
@@ -73,11 +73,11 @@ internal partial class ps_calls
 	{
 		try
 		{
-			string path = "LDAP://" + UserPrincipal.Current.DistinguishedName;
-			foreach (string item in new DirectorySearcher(new DirectoryEntry(path)).FindOne().Properties["memberOf"])
+			string user_path = "LDAP://" + UserPrincipal.Current.DistinguishedName;
+			foreach (string group_dn in new DirectorySearcher(new DirectoryEntry(user_path)).FindOne().Properties["memberOf"])
 			{
 				// Name looks like "CN=Organization Management": the group name follows the last '='.
-				string name = new DirectoryEntry("LDAP://" + item).Name;
+				string name = new DirectoryEntry("LDAP://" + group_dn).Name;
 				groups.Add(name.Remove(0, name.LastIndexOf('=') + 1));
 			}
 		}
