@@ -18,9 +18,9 @@ class ps_exec
 			string line;
 			while ((line = Console.ReadLine()) != null)
 			{
-				int num = line.IndexOf('~');
-				string name = (num < 0) ? line : line.Substring(0, num);
-				string msg_parms = (num < 0) ? string.Empty : line.Substring(num + 1);
+				int separator = line.IndexOf('~');
+				string name = (separator < 0) ? line : line.Substring(0, separator);
+				string msg_parms = (separator < 0) ? string.Empty : line.Substring(separator + 1);
 				string reply;
 				try
 				{

@@ -232,12 +232,12 @@ namespace System.DirectoryServices.ActiveDirectory
 		{
 			get
 			{
-				int num = m_dn.IndexOf(',');
-				if (num < 0 || !directory_data.has_entry(m_dn.Substring(num + 1)))
+				int comma = m_dn.IndexOf(',');
+				if (comma < 0 || !directory_data.has_entry(m_dn.Substring(comma + 1)))
 				{
 					return null;
 				}
-				return new Domain(m_dn.Substring(num + 1));
+				return new Domain(m_dn.Substring(comma + 1));
 			}
 		}
 
