@@ -828,10 +828,10 @@ internal partial class ps_calls : IDisposable
 		cmd.Parameters.Add(name, object_parm);
 	}
 
-	private unsafe void add_parameter(Command cmd, sbyte* parm_name, string string__parm)
+	private unsafe void add_parameter(Command cmd, sbyte* parm_name, string string_parm)
 	{
 		string name = new string(parm_name);
-		cmd.Parameters.Add(name, string__parm);
+		cmd.Parameters.Add(name, string_parm);
 	}
 
 	private unsafe void add_parameter(Command cmd, sbyte* parm_name, sbyte* char_parm)
